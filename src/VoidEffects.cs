@@ -15,7 +15,6 @@ using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using HarmonyLib;
-using PathOfValheiman;
 using UnityEngine;
 using UnityEngine.Rendering;
 
