@@ -10,7 +10,7 @@ using HarmonyLib;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class BepInPlugin : Attribute
+    public sealed partial class BepInPlugin : Attribute
     {
         public string GUID { get; }
         public string Name { get; }
@@ -19,7 +19,7 @@ namespace BepInEx
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInDependency : Attribute
+    public sealed partial class BepInDependency : Attribute
     {
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
         public string DependencyGUID { get; }
@@ -29,14 +29,14 @@ namespace BepInEx
         public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) : this(DependencyGUID) { MinimumVersion = new Version(MinimumDependencyVersion); }
     }
 
-    public sealed class PluginInfo
+    public sealed partial class PluginInfo
     {
         public BepInPlugin Metadata { get; }
         public PluginInfo(BepInPlugin metadata) { Metadata = metadata; }
     }
 
     /// <summary>A plug-in: a behaviour whose log source is named after its BepInPlugin name.</summary>
-    public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
+    public abstract partial class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
         ManualLogSource logger;
         protected ManualLogSource Logger => logger ??= new ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>()?.Name ?? GetType().Name);
@@ -45,7 +45,7 @@ namespace BepInEx
 
 namespace BepInEx.Bootstrap
 {
-    public static class Chainloader
+    public static partial class Chainloader
     {
         /// <summary>The loaded plug-ins by GUID.</summary>
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new();
@@ -54,7 +54,7 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Configuration
 {
-    public sealed class ConfigEntry<T>
+    public sealed partial class ConfigEntry<T>
     {
         public T DefaultValue { get; }
         public T Value { get; set; }
@@ -66,7 +66,7 @@ namespace BepInEx.Logging
 {
     public enum LogLevel { Error = 2, Warning = 4, Info = 16, Debug = 32 }
 
-    public sealed class ManualLogSource
+    public sealed partial class ManualLogSource
     {
         public string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
@@ -80,7 +80,7 @@ namespace BepInEx.Logging
 
 namespace HarmonyLib
 {
-    public static class HarmonyXExtensions
+    public static partial class HarmonyXExtensions
     {
         /// <summary>Removes every patch made under this instance's id.</summary>
         public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);

@@ -9,7 +9,7 @@ using PassiveTree.Loot;
 
 namespace Valheiman.Api
 {
-    public static class Pov
+    public static partial class Pov
     {
         /// <summary>The API version, "major.minor".</summary>
         public static string Version { get; set; } = "1.12";
@@ -26,14 +26,14 @@ namespace Valheiman.Api
     }
 
     /// <summary>One rolled line on an item: the affix id and the rolled number.</summary>
-    public readonly struct ItemAffix
+    public readonly partial struct ItemAffix
     {
         public string Id { get; }
         public float Value { get; }
         public ItemAffix(string id, float value) { Id = id; Value = value; }
     }
 
-    public static class Items
+    public static partial class Items
     {
         /// <summary>The rolled lines of the item's envelope, in order.</summary>
         public static IEnumerable<ItemAffix> Affixes(ItemDrop.ItemData item)
@@ -47,7 +47,7 @@ namespace Valheiman.Api
 
     public enum CellKind { Ring, Trinket, Amulet, Jewel }
 
-    public sealed class Cell
+    public sealed partial class Cell
     {
         public string Id { get; }
         public CellKind Kind { get; }
@@ -56,7 +56,7 @@ namespace Valheiman.Api
 
     /// <summary>PoV's equipment cells: extra slots beside the game's own, opened as the player
     /// progresses.</summary>
-    public static class Equipment
+    public static partial class Equipment
     {
         sealed class Slot { internal ItemDrop.ItemData Item; internal bool Open; }
         static readonly Dictionary<(Player, string), Slot> Slots = new();
@@ -88,7 +88,7 @@ namespace Valheiman.Api
 
     public enum LootCategory { Gear, UniqueGear, Material, Gem }
 
-    public sealed class LootItem
+    public sealed partial class LootItem
     {
         public string Item { get; set; } = "";
         public LootCategory Category { get; set; }
@@ -100,7 +100,7 @@ namespace Valheiman.Api
     }
 
     /// <summary>PoV's loot table.</summary>
-    public static class Loot
+    public static partial class Loot
     {
         static readonly List<LootItem> Table = new();
         public static IReadOnlyList<LootItem> Entries => Table;
@@ -118,14 +118,14 @@ namespace Valheiman.Api
         public static bool RemoveItem(string item) => Table.RemoveAll(entry => entry.Item == item) > 0;
     }
 
-    public sealed class CustomAttribute
+    public sealed partial class CustomAttribute
     {
         public string Id { get; set; } = "";
         public string Text { get; set; } = "";
         public bool Percent { get; set; }
     }
 
-    public sealed class CustomAffix
+    public sealed partial class CustomAffix
     {
         public string Id { get; set; } = "";
         public string Attribute { get; set; } = "";
@@ -139,14 +139,14 @@ namespace Valheiman.Api
     }
 
     /// <summary>A stat row as text data: an attribute, its value and its form.</summary>
-    public sealed class AttributeRow
+    public sealed partial class AttributeRow
     {
         public string Attribute { get; set; } = "";
         public float Value { get; set; }
         public string Form { get; set; } = "flat";
     }
 
-    public static class Attributes
+    public static partial class Attributes
     {
         static readonly Dictionary<string, CustomAttribute> Known = new(StringComparer.Ordinal);
         static readonly List<CustomAffix> Pool = new();
@@ -188,7 +188,7 @@ namespace Valheiman.Api
         public static bool RemoveAffix(string id) => Pool.RemoveAll(a => a.Id == id) > 0;
     }
 
-    public static class Stats
+    public static partial class Stats
     {
         /// <summary>The local player's total of a stat or attribute.</summary>
         public static float Get(string attribute) => Progress.Current?.Stats.Get(attribute) ?? 0f;

@@ -14,7 +14,7 @@ using UnityEngine;
 namespace PassiveTree
 {
     [BepInPlugin("treextr.pathofvalheiman", "PoV", "7.5.4")]
-    public sealed class Plugin : BaseUnityPlugin
+    public sealed partial class Plugin : BaseUnityPlugin
     {
         /// <summary>How strongly tree rows count; 1 is full strength.</summary>
         public static ConfigEntry<float> TreePower = new(1f);
@@ -33,7 +33,7 @@ namespace PassiveTree
     public enum Subject { Fire, Frost, Lightning, Poison, Spirit, Minion, Projectile, Spell, Melee }
 
     /// <summary>One parsed stat modifier: what it raises, how, and by how much.</summary>
-    public sealed class Mod
+    public sealed partial class Mod
     {
         public readonly string Stat;
         public readonly ModForm Form;
@@ -43,7 +43,7 @@ namespace PassiveTree
     }
 
     /// <summary>Totals by stat: flat sums and increases, each under its own key.</summary>
-    public sealed class StatSet
+    public sealed partial class StatSet
     {
         readonly Dictionary<string, float> totals = new(StringComparer.Ordinal);
         public float Get(string stat) => totals.TryGetValue(stat, out var value) ? value : 0f;
@@ -54,7 +54,7 @@ namespace PassiveTree
     }
 
     /// <summary>The local character's progress: its allocated tree nodes and the stats they give.</summary>
-    public sealed class Progress
+    public sealed partial class Progress
     {
         static Progress current;
         static Player owner;
@@ -84,7 +84,7 @@ namespace PassiveTree
         }
     }
 
-    public static class EnergyShield
+    public static partial class EnergyShield
     {
         /// <summary>The local player's rune shield: its flat shield raised by its increases.</summary>
         public static float Own
@@ -98,7 +98,7 @@ namespace PassiveTree
         }
     }
 
-    public static class CreatureBonuses
+    public static partial class CreatureBonuses
     {
         /// <summary>ZDO key of the gem that summoned a creature.</summary>
         public static int GemKey = "pt.gem".GetStableHashCode();
@@ -115,7 +115,7 @@ namespace PassiveTree
         }
     }
 
-    public static class EnemyDifficulty
+    public static partial class EnemyDifficulty
     {
         /// <summary>The creature's maximum health before PoV's difficulty: its base health by level.</summary>
         public static float BaseMaxHealth(Character character) => character.m_health * Math.Max(1, character.GetLevel());
@@ -128,7 +128,7 @@ namespace PassiveTree
         }
     }
 
-    public static class Ailments
+    public static partial class Ailments
     {
         /// <summary>The share of base maximum health that a hit must deal to fill an ailment.</summary>
         public static float Full { get; set; } = 0.25f;
@@ -136,7 +136,7 @@ namespace PassiveTree
 
     public enum DmgType { Blunt, Slash, Pierce, Fire, Frost, Lightning, Poison, Spirit }
 
-    public static class DamageModel
+    public static partial class DamageModel
     {
         public static DmgType[] All = (DmgType[])Enum.GetValues(typeof(DmgType));
 
@@ -148,7 +148,7 @@ namespace PassiveTree
         };
     }
 
-    public static class Preview
+    public static partial class Preview
     {
         /// <summary>A weapon's damage before defences: its damages by type, and the factor the
         /// player's increases give them.</summary>
@@ -165,9 +165,9 @@ namespace PassiveTree
     }
 
     /// <summary>PoV's glossary: entries by id, and the links that name them.</summary>
-    public static class Wiki
+    public static partial class Wiki
     {
-        public sealed class Entry
+        public sealed partial class Entry
         {
             public readonly string Id, Title, Text;
             public Entry(string id, string title, string text) { Id = id; Title = title; Text = text; }

@@ -6,16 +6,16 @@ using UnityEngine;
 namespace PassiveTree.Gems
 {
     /// <summary>A gem socketed in an item's gem graph.</summary>
-    public sealed class Node
+    public sealed partial class Node
     {
         public string Id = "";
         public int Level = 1;
     }
 
-    public static class StaffSpells
+    public static partial class StaffSpells
     {
         /// <summary>A projectile spell: what it shoots, how fast, with what damage.</summary>
-        public sealed class Spell
+        public sealed partial class Spell
         {
             public GameObject Projectile;
             public float Speed = 20f;
@@ -34,7 +34,7 @@ namespace PassiveTree.Gems
         }
     }
 
-    public static class GemRuntime
+    public static partial class GemRuntime
     {
         /// <summary>Makes a gem projectile and sets it up; the impact, if any, spawns where it hits.</summary>
         public static Projectile Shoot(GameObject prefab, Player caster, Vector3 origin, Vector3 direction, float speed, HitData hit, Node node, GameObject impact, ItemDrop.ItemData staff)

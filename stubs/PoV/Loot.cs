@@ -15,7 +15,7 @@ namespace PassiveTree
 {
     public enum ItemRarity { Normal, Magic, Rare, Unique }
 
-    public static class Rarity
+    public static partial class Rarity
     {
         static readonly Dictionary<string, ItemRarity> Fixed = new(StringComparer.Ordinal);
 
@@ -92,9 +92,9 @@ namespace PassiveTree.Loot
         }
     }
 
-    public static class LootCatalog
+    public static partial class LootCatalog
     {
-        public sealed class ModDef
+        public sealed partial class ModDef
         {
             public StatId Stat;
             public ModForm Form;
@@ -102,7 +102,7 @@ namespace PassiveTree.Loot
             public Subject[] Overs;
         }
 
-        public sealed class TierDef
+        public sealed partial class TierDef
         {
             public string Id;
             public float Min, Max, Step, Weight;
@@ -110,7 +110,7 @@ namespace PassiveTree.Loot
             public bool Special;
         }
 
-        public sealed class AffixDef
+        public sealed partial class AffixDef
         {
             public string Id;
             public int Rev;
@@ -205,9 +205,9 @@ namespace PassiveTree.Loot
         }
     }
 
-    public static class UniqueGear
+    public static partial class UniqueGear
     {
-        public sealed class Def
+        public sealed partial class Def
         {
             public string Id;
             public string Key, Name, Flavor, Kind, Donor, Defence;
@@ -343,7 +343,7 @@ namespace PassiveTree.Loot
     }
 
     /// <summary>Put on a unique's prefab: each item made from it gets its rolls.</summary>
-    public sealed class GearStamp : MonoBehaviour
+    public sealed partial class GearStamp : MonoBehaviour
     {
         public string m_gear = "";
 
@@ -355,18 +355,18 @@ namespace PassiveTree.Loot
     }
 
     /// <summary>The rolls an item carries, encoded as text under its custom data key "pt.gear".</summary>
-    public sealed class GearEnvelope
+    public sealed partial class GearEnvelope
     {
         public const string Key = "pt.gear";
 
-        public sealed class RawMod
+        public sealed partial class RawMod
         {
             public int Stat, Form;
             public float Rolled, Value;
             public int[] Overs = Array.Empty<int>();
         }
 
-        public sealed class Entry
+        public sealed partial class Entry
         {
             public string Def = "";
             public int Rev;
@@ -457,7 +457,7 @@ namespace PassiveTree.Loot
         }
     }
 
-    public static class LootAffixes
+    public static partial class LootAffixes
     {
         /// <summary>The value on the tier's step grid that a share of 0..1 picks; the top step is
         /// the maximum exactly.</summary>
@@ -494,7 +494,7 @@ namespace PassiveTree.Loot
         }
     }
 
-    public static class LootRoller
+    public static partial class LootRoller
     {
         /// <summary>The chance that a roll takes its tier's top step.</summary>
         public static double MaxChance { get; set; }
@@ -502,7 +502,7 @@ namespace PassiveTree.Loot
     }
 
     /// <summary>The decoded envelopes of items, kept until an item's rolls change.</summary>
-    public static class ItemAffixes
+    public static partial class ItemAffixes
     {
         static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ItemDrop.ItemData, GearEnvelope> Cache = new();
 
@@ -519,7 +519,7 @@ namespace PassiveTree.Loot
     }
 
     /// <summary>Seals: lines of an item that no rune may change, listed under "pt.seal".</summary>
-    public static class ItemSeal
+    public static partial class ItemSeal
     {
         public const string Key = "pt.seal";
 
@@ -529,7 +529,7 @@ namespace PassiveTree.Loot
     }
 
     /// <summary>The rune actions on an item.</summary>
-    public static class RuneActions
+    public static partial class RuneActions
     {
     }
 }

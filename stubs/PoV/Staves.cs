@@ -5,12 +5,12 @@ using UnityEngine;
 
 namespace PassiveTree
 {
-    public static class StarterStaves
+    public static partial class StarterStaves
     {
         static readonly int KeeperKey = "pt_minion_keeper".GetStableHashCode();
 
         /// <summary>What a staff summons.</summary>
-        public sealed class Call
+        public sealed partial class Call
         {
             public string Prefab = "";
             public float Cost = 10f;

@@ -10,7 +10,7 @@ namespace PassiveTree
 {
     public enum NodeSize { Small, Notable, Keystone, Travel, Start }
 
-    public sealed class Node
+    public sealed partial class Node
     {
         public string Id = "";
         public string Name = "";
@@ -25,7 +25,7 @@ namespace PassiveTree
         public List<string> TopicTerms = new();
     }
 
-    public static class Tree
+    public static partial class Tree
     {
         public const float InnerRadius = 2600f;
         public const float OuterRadius = 4010f;
@@ -80,7 +80,7 @@ namespace PassiveTree
         }
     }
 
-    public static class NodeUpdatePolicy
+    public static partial class NodeUpdatePolicy
     {
         /// <summary>The node's links as saved with a character: ids joined by ';'.</summary>
         public static string Links(Node node) => string.Join(";", node.Links);
@@ -89,7 +89,7 @@ namespace PassiveTree
 
 namespace PassiveTree.UI
 {
-    public static class TreeWindow
+    public static partial class TreeWindow
     {
         /// <summary>Icons by key, as the window loads them.</summary>
         public static readonly Dictionary<string, Sprite> Icons = new(StringComparer.Ordinal);

@@ -8,7 +8,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public static class Time
+    public static partial class Time
     {
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
@@ -20,7 +20,7 @@ namespace UnityEngine
 
     /// <summary>The host's frame driver: each frame advances the clocks by one physics step and runs
     /// one FixedUpdate, Update, the due invokes and coroutines, then LateUpdate.</summary>
-    public static class Frame
+    public static partial class Frame
     {
         public const float Step = 0.02f;
 
@@ -131,7 +131,7 @@ namespace UnityEngine
         }
     }
 
-    public static class Random
+    public static partial class Random
     {
         static System.Random source = new System.Random(1);
         public static void InitState(int seed) => source = new System.Random(seed);
@@ -140,7 +140,7 @@ namespace UnityEngine
         public static int Range(int min, int max) => max <= min ? min : source.Next(min, max);
     }
 
-    public static class Debug
+    public static partial class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);

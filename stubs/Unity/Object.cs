@@ -12,7 +12,7 @@ namespace UnityEngine
 {
     [Flags] public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
-    public class Object
+    public partial class Object
     {
         static int nextId;
         int id = ++nextId;
@@ -95,7 +95,7 @@ namespace UnityEngine
             => Behaviours.Live.OfType<T>().FirstOrDefault(x => x);
     }
 
-    public sealed class GameObject : Object
+    public sealed partial class GameObject : Object
     {
         internal readonly List<Component> components = new();
         bool activeSelf_ = true;
@@ -223,16 +223,16 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
+    public sealed partial class SerializeField : Attribute { }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
+    public sealed partial class RequireComponent : Attribute
     {
         public readonly Type type;
         public RequireComponent(Type type) { this.type = type; }
     }
 
-    public class Component : Object
+    public partial class Component : Object
     {
         GameObject owner;
         public GameObject gameObject { get => owner; internal set => owner = value; }
@@ -254,13 +254,13 @@ namespace UnityEngine
         public override int GetHashCode() => base.GetHashCode();
     }
 
-    public class Behaviour : Component
+    public partial class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
         public bool isActiveAndEnabled => enabled && gameObject && gameObject.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour
+    public partial class MonoBehaviour : Behaviour
     {
         internal readonly List<Behaviours.Scheduled> invokes = new();
 
@@ -290,7 +290,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed partial class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour Owner;
         readonly Stack<IEnumerator> stack = new();
@@ -318,13 +318,13 @@ namespace UnityEngine
         static IEnumerator Until(CustomYieldInstruction custom) { while (custom.keepWaiting) yield return null; }
     }
 
-    public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction
+    public partial class YieldInstruction { }
+    public sealed partial class WaitForSeconds : YieldInstruction
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
-    public abstract class CustomYieldInstruction : IEnumerator
+    public abstract partial class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
         public object Current => null;
@@ -332,7 +332,7 @@ namespace UnityEngine
         public void Reset() { }
     }
 
-    public sealed class Transform : Component, IEnumerable
+    public sealed partial class Transform : Component, IEnumerable
     {
         internal Transform parentTransform;
         internal List<Transform> children = new();

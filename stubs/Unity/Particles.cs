@@ -15,21 +15,21 @@ namespace UnityEngine
     public enum GradientMode { Blend, Fixed, PerceptualBlend }
 
     [Serializable]
-    public struct GradientColorKey
+    public partial struct GradientColorKey
     {
         public Color color; public float time;
         public GradientColorKey(Color col, float time) { color = col; this.time = time; }
     }
 
     [Serializable]
-    public struct GradientAlphaKey
+    public partial struct GradientAlphaKey
     {
         public float alpha; public float time;
         public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
     }
 
     [Serializable]
-    public sealed class Gradient
+    public sealed partial class Gradient
     {
         GradientColorKey[] colors = { new(Color.white, 0f), new(Color.white, 1f) };
         GradientAlphaKey[] alphas = { new(1f, 0f), new(1f, 1f) };
@@ -63,7 +63,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public sealed class AnimationCurve
+    public sealed partial class AnimationCurve
     {
         readonly List<(float time, float value)> keys = new();
         public int length => keys.Count;
@@ -88,7 +88,7 @@ namespace UnityEngine
     public partial class ParticleSystem : Component
     {
         [Serializable]
-        public struct MinMaxCurve
+        public partial struct MinMaxCurve
         {
             public ParticleSystemCurveMode mode;
             public float constantMin, constantMax, curveMultiplier;
@@ -107,7 +107,7 @@ namespace UnityEngine
         }
 
         [Serializable]
-        public struct MinMaxGradient
+        public partial struct MinMaxGradient
         {
             Color min, max;
             Gradient gradMin, gradMax;
@@ -135,7 +135,7 @@ namespace UnityEngine
         }
 
         [Serializable]
-        public struct Particle
+        public partial struct Particle
         {
             public Vector3 position, velocity;
             public float remainingLifetime, startLifetime, startSize;
@@ -211,7 +211,7 @@ namespace UnityEngine
             return clone;
         }
 
-        public struct MainModule
+        public partial struct MainModule
         {
             readonly ParticleSystem system;
             internal MainModule(ParticleSystem system) { this.system = system; }
@@ -227,7 +227,7 @@ namespace UnityEngine
             public int maxParticles { get => S.maxParticles; set => S.maxParticles = value; }
         }
 
-        public struct EmissionModule
+        public partial struct EmissionModule
         {
             readonly ParticleSystem system;
             internal EmissionModule(ParticleSystem system) { this.system = system; }
@@ -235,7 +235,7 @@ namespace UnityEngine
             public MinMaxCurve rateOverTime { get => system.settings.rateOverTime; set => system.settings.rateOverTime = value; }
         }
 
-        public struct ShapeModule
+        public partial struct ShapeModule
         {
             readonly ParticleSystem system;
             internal ShapeModule(ParticleSystem system) { this.system = system; }
@@ -243,7 +243,7 @@ namespace UnityEngine
             public float radius { get => system.settings.radius; set => system.settings.radius = value; }
         }
 
-        public struct VelocityOverLifetimeModule
+        public partial struct VelocityOverLifetimeModule
         {
             readonly ParticleSystem system;
             internal VelocityOverLifetimeModule(ParticleSystem system) { this.system = system; }
@@ -254,7 +254,7 @@ namespace UnityEngine
             public MinMaxCurve z { get => system.settings.velocityZ; set => system.settings.velocityZ = value; }
         }
 
-        public struct ColorOverLifetimeModule
+        public partial struct ColorOverLifetimeModule
         {
             readonly ParticleSystem system;
             internal ColorOverLifetimeModule(ParticleSystem system) { this.system = system; }
@@ -262,7 +262,7 @@ namespace UnityEngine
             public MinMaxGradient color { get => system.settings.overLifetime; set => system.settings.overLifetime = value; }
         }
 
-        public struct ColorBySpeedModule
+        public partial struct ColorBySpeedModule
         {
             readonly ParticleSystem system;
             internal ColorBySpeedModule(ParticleSystem system) { this.system = system; }
@@ -270,7 +270,7 @@ namespace UnityEngine
             public MinMaxGradient color { get => system.settings.bySpeed; set => system.settings.bySpeed = value; }
         }
 
-        public struct TrailModule
+        public partial struct TrailModule
         {
             readonly ParticleSystem system;
             internal TrailModule(ParticleSystem system) { this.system = system; }
@@ -279,7 +279,7 @@ namespace UnityEngine
             public MinMaxGradient colorOverTrail { get => system.settings.trailOver; set => system.settings.trailOver = value; }
         }
 
-        public struct SizeOverLifetimeModule
+        public partial struct SizeOverLifetimeModule
         {
             readonly ParticleSystem system;
             internal SizeOverLifetimeModule(ParticleSystem system) { this.system = system; }
@@ -288,28 +288,28 @@ namespace UnityEngine
         }
     }
 
-    public sealed class ParticleSystemRenderer : Renderer { }
+    public sealed partial class ParticleSystemRenderer : Renderer { }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public partial class ParticleSystem { }
 
-    public class Animator : Behaviour
+    public partial class Animator : Behaviour
     {
         public float speed { get; set; } = 1f;
     }
 
-    public class Collider : Component
+    public partial class Collider : Component
     {
         public bool enabled { get; set; } = true;
     }
 
-    public sealed class CapsuleCollider : Collider
+    public sealed partial class CapsuleCollider : Collider
     {
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
     }
 
-    public class Rigidbody : Component
+    public partial class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
     }

@@ -23,22 +23,22 @@ namespace UnityEngine
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
 
-    public static class SystemInfo
+    public static partial class SystemInfo
     {
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Vulkan;
     }
 
-    public static class QualitySettings
+    public static partial class QualitySettings
     {
         public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Linear;
     }
 
-    public static class GL
+    public static partial class GL
     {
         public static bool sRGBWrite { get; set; }
     }
 
-    public class Texture : Object
+    public partial class Texture : Object
     {
         internal Color[] pixels = Array.Empty<Color>();
         public virtual int width { get; protected set; }
@@ -66,7 +66,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Texture2D : Texture
+    public sealed partial class Texture2D : Texture
     {
         bool readable = true;
         public TextureFormat format { get; }
@@ -135,13 +135,13 @@ namespace UnityEngine
         }
     }
 
-    public static class ImageConversion
+    public static partial class ImageConversion
     {
         public static bool LoadImage(this Texture2D texture, byte[] data, bool markNonReadable) => texture.Load(data, markNonReadable);
         public static bool LoadImage(this Texture2D texture, byte[] data) => texture.Load(data, false);
     }
 
-    public sealed class RenderTexture : Texture
+    public sealed partial class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
         public RenderTextureFormat format { get; }
@@ -156,7 +156,7 @@ namespace UnityEngine
         public static void ReleaseTemporary(RenderTexture temp) => Destroy(temp);
     }
 
-    public static class Graphics
+    public static partial class Graphics
     {
         /// <summary>Copies the source into the target, scaling it to the target's size.</summary>
         public static void Blit(Texture source, RenderTexture dest)
@@ -167,7 +167,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Sprite : Object
+    public sealed partial class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
@@ -178,7 +178,7 @@ namespace UnityEngine
             => new() { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
     }
 
-    public sealed class Shader : Object
+    public sealed partial class Shader : Object
     {
         internal readonly struct Property
         {
@@ -221,7 +221,7 @@ namespace UnityEngine
     }
 
     /// <summary>Typed values by property id, shared by materials and property blocks.</summary>
-    public class PropertyValues
+    public partial class PropertyValues
     {
         internal readonly Dictionary<int, Color> colors = new();
         internal readonly Dictionary<int, Vector4> vectors = new();
@@ -237,7 +237,7 @@ namespace UnityEngine
         internal void Clear() { colors.Clear(); vectors.Clear(); textures.Clear(); }
     }
 
-    public sealed class Material : Object
+    public sealed partial class Material : Object
     {
         internal readonly PropertyValues values = new();
         public Shader shader { get; set; }
@@ -257,7 +257,7 @@ namespace UnityEngine
         public Color color { get => GetColor(Shader.PropertyToID("_Color")); set => SetColor(Shader.PropertyToID("_Color"), value); }
     }
 
-    public sealed class MaterialPropertyBlock
+    public sealed partial class MaterialPropertyBlock
     {
         internal readonly PropertyValues values = new();
         public bool isEmpty => values.Empty;
@@ -273,7 +273,7 @@ namespace UnityEngine
         public void SetTexture(int id, Texture value) => values.textures[id] = value;
     }
 
-    public class Renderer : Component
+    public partial class Renderer : Component
     {
         PropertyValues whole = new();
         Dictionary<int, PropertyValues> slots = new();
@@ -310,25 +310,25 @@ namespace UnityEngine
         }
     }
 
-    public sealed class SpriteRenderer : Renderer
+    public sealed partial class SpriteRenderer : Renderer
     {
         public Color color { get; set; } = Color.white;
         public Sprite sprite { get; set; }
     }
 
-    public sealed class TrailRenderer : Renderer
+    public sealed partial class TrailRenderer : Renderer
     {
         public Gradient colorGradient { get; set; } = new();
     }
 
-    public sealed class LineRenderer : Renderer
+    public sealed partial class LineRenderer : Renderer
     {
         public Gradient colorGradient { get; set; } = new();
     }
 
-    public sealed class MeshRenderer : Renderer { }
+    public sealed partial class MeshRenderer : Renderer { }
 
-    public sealed class Light : Behaviour
+    public sealed partial class Light : Behaviour
     {
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public class Character : MonoBehaviour
+public partial class Character : MonoBehaviour
 {
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned }
 
@@ -157,7 +157,7 @@ public class Character : MonoBehaviour
     }
 }
 
-public class Humanoid : Character
+public partial class Humanoid : Character
 {
     public Inventory m_inventory = new();
     public ItemDrop.ItemData m_unarmedWeapon;
@@ -193,7 +193,7 @@ public class Humanoid : Character
     }
 }
 
-public class Player : Humanoid
+public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
     public bool m_intro;
@@ -244,7 +244,7 @@ public class Player : Humanoid
     }
 }
 
-public class Skills : MonoBehaviour
+public partial class Skills : MonoBehaviour
 {
     public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8, ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14 }
 
@@ -267,14 +267,14 @@ public class Skills : MonoBehaviour
     }
 }
 
-public class StatusEffect
+public partial class StatusEffect
 {
     public string m_name = "";
     public float m_speedModifier;
     public int NameHash() => m_name.GetStableHashCode();
 }
 
-public class SEMan
+public partial class SEMan
 {
     public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode();
     public static readonly int s_statusEffectFrost = "Frost".GetStableHashCode();
@@ -309,7 +309,7 @@ public class SEMan
     }
 }
 
-public class ZSyncAnimation : MonoBehaviour
+public partial class ZSyncAnimation : MonoBehaviour
 {
     ZNetView m_nview;
     Animator m_animator;
@@ -337,7 +337,7 @@ public class ZSyncAnimation : MonoBehaviour
     public float GetSpeed() => m_animator.speed;
 }
 
-public class BaseAI : MonoBehaviour
+public partial class BaseAI : MonoBehaviour
 {
     protected Character m_character;
     protected ZNetView m_nview;
@@ -370,7 +370,7 @@ public class BaseAI : MonoBehaviour
     public bool IsAlerted() => m_alerted;
 }
 
-public class MonsterAI : BaseAI
+public partial class MonsterAI : BaseAI
 {
     GameObject m_follow;
 
@@ -384,7 +384,7 @@ public class MonsterAI : BaseAI
     }
 }
 
-public class Tameable : MonoBehaviour
+public partial class Tameable : MonoBehaviour
 {
     public float m_unsummonDistance;
     public float m_unsummonOnOwnerLogoutSeconds;
@@ -411,7 +411,7 @@ public class Tameable : MonoBehaviour
     }
 }
 
-public class CharacterTimedDestruction : MonoBehaviour
+public partial class CharacterTimedDestruction : MonoBehaviour
 {
     public float m_timeoutMin = 1f;
     public float m_timeoutMax = 1f;

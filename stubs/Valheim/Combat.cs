@@ -13,7 +13,7 @@ public interface IProjectile
 }
 
 [Serializable]
-public class Attack
+public partial class Attack
 {
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
 
@@ -87,7 +87,7 @@ public class Attack
     }
 }
 
-public class Projectile : MonoBehaviour, IProjectile
+public partial class Projectile : MonoBehaviour, IProjectile
 {
     public HitData.DamageTypes m_damage;
     public float m_aoe;
@@ -225,7 +225,7 @@ public class Projectile : MonoBehaviour, IProjectile
     }
 }
 
-public class Aoe : MonoBehaviour, IProjectile
+public partial class Aoe : MonoBehaviour, IProjectile
 {
     public HitData.DamageTypes m_damage;
     public float m_radius = 4f;
@@ -300,10 +300,10 @@ public class Aoe : MonoBehaviour, IProjectile
 }
 
 [Serializable]
-public class EffectList
+public partial class EffectList
 {
     [Serializable]
-    public class EffectData
+    public partial class EffectData
     {
         public GameObject m_prefab;
         public bool m_enabled = true;
@@ -330,7 +330,7 @@ public class EffectList
     }
 }
 
-public class SpawnAbility : MonoBehaviour, IProjectile
+public partial class SpawnAbility : MonoBehaviour, IProjectile
 {
     public GameObject[] m_spawnPrefab = Array.Empty<GameObject>();
     public int m_minToSpawn = 1;
@@ -356,7 +356,7 @@ public class SpawnAbility : MonoBehaviour, IProjectile
     }
 }
 
-public class Piece : MonoBehaviour
+public partial class Piece : MonoBehaviour
 {
     public string m_name = "";
 }

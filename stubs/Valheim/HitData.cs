@@ -6,7 +6,7 @@ using System.Globalization;
 using System.Text;
 using UnityEngine;
 
-public class HitData
+public partial class HitData
 {
     [Flags]
     public enum DamageType { Blunt = 1, Slash = 2, Pierce = 4, Chop = 8, Pickaxe = 16, Fire = 32, Frost = 64, Lightning = 128, Poison = 256, Spirit = 512 }
@@ -16,14 +16,14 @@ public class HitData
     public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat }
 
     [Serializable]
-    public struct DamageModPair
+    public partial struct DamageModPair
     {
         public DamageType m_type;
         public DamageModifier m_modifier;
     }
 
     [Serializable]
-    public struct DamageModifiers
+    public partial struct DamageModifiers
     {
         public DamageModifier m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
 
@@ -56,7 +56,7 @@ public class HitData
     }
 
     [Serializable]
-    public struct DamageTypes
+    public partial struct DamageTypes
     {
         public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
         /// <summary>Damage that only non-player characters take.</summary>

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public class ItemDrop : MonoBehaviour
+public partial class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new();
 
@@ -16,7 +16,7 @@ public class ItemDrop : MonoBehaviour
     }
 
     [Serializable]
-    public class ItemData
+    public partial class ItemData
     {
         public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Legs = 11, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, AmmoNonEquipable = 23, Trinket = 24 }
 
@@ -52,7 +52,7 @@ public class ItemDrop : MonoBehaviour
     }
 
     [Serializable]
-    public class SharedData
+    public partial class SharedData
     {
         public string m_name = "";
         public ItemData.ItemType m_itemType = ItemData.ItemType.Misc;
@@ -70,7 +70,7 @@ public class ItemDrop : MonoBehaviour
     }
 }
 
-public class Inventory
+public partial class Inventory
 {
     readonly List<ItemDrop.ItemData> m_inventory = new();
 

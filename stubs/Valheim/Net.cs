@@ -8,7 +8,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 
-public static class StringExtensionMethods
+public static partial class StringExtensionMethods
 {
     /// <summary>The game's hash of a string, stable across processes.</summary>
     public static int GetStableHashCode(this string str)
@@ -28,7 +28,7 @@ public static class StringExtensionMethods
 }
 
 [Serializable]
-public struct ZDOID : IEquatable<ZDOID>
+public partial struct ZDOID : IEquatable<ZDOID>
 {
     public static readonly ZDOID None = default;
     public long UserID { get; }
@@ -43,7 +43,7 @@ public struct ZDOID : IEquatable<ZDOID>
     public override string ToString() => UserID + ":" + ID;
 }
 
-public static class ZDOVars
+public static partial class ZDOVars
 {
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_maxHealth = "max_health".GetStableHashCode();
@@ -61,14 +61,14 @@ public static class ZDOVars
 }
 
 /// <summary>Keys that are kept for the session only, never saved with the world.</summary>
-public static class ZDOExtraData
+public static partial class ZDOExtraData
 {
     static readonly HashSet<int> SessionHashes = new();
     public static void AddSessionHash(int hash) => SessionHashes.Add(hash);
     public static bool IsSessionHash(int hash) => SessionHashes.Contains(hash);
 }
 
-public sealed class ZDO
+public sealed partial class ZDO
 {
     readonly Dictionary<int, float> floats = new();
     readonly Dictionary<int, int> ints = new();
@@ -125,7 +125,7 @@ public sealed class ZDO
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
 }
 
-public sealed class ZDOMan
+public sealed partial class ZDOMan
 {
     public static ZDOMan instance { get; private set; }
     static long sessionID;
@@ -162,7 +162,7 @@ public sealed class ZDOMan
     internal static void Shutdown() => instance = null;
 }
 
-public sealed class ZPackage
+public sealed partial class ZPackage
 {
     readonly MemoryStream stream = new();
     readonly BinaryWriter writer;
@@ -213,7 +213,7 @@ public sealed class ZPackage
 
 /// <summary>RPCs between peers. In this one process every peer is here: a call is serialised as it
 /// would be for the wire and handed to the handlers registered here, with this peer as sender.</summary>
-public sealed class ZRoutedRpc
+public sealed partial class ZRoutedRpc
 {
     public const long Everybody = 0L;
     public static ZRoutedRpc instance { get; private set; }
@@ -263,7 +263,7 @@ public sealed class ZRoutedRpc
 
 /// <summary>The game's network root: its clock follows Time.time, and it owns the ZDO manager and the
 /// routed RPCs while it lives.</summary>
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     static readonly long Epoch = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks;
     public static ZNet instance { get; private set; }
@@ -289,7 +289,7 @@ public class ZNet : MonoBehaviour
     public bool IsServer() => true;
 }
 
-public class ZNetView : MonoBehaviour
+public partial class ZNetView : MonoBehaviour
 {
     public static bool m_forceDisableInit;
     ZDO m_zdo;
@@ -332,7 +332,7 @@ public class ZNetView : MonoBehaviour
     }
 }
 
-public class ZNetScene : MonoBehaviour
+public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance { get; private set; }
     public List<GameObject> m_prefabs = new();

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Terminal : MonoBehaviour
+public partial class Terminal : MonoBehaviour
 {
     public delegate void ConsoleEvent(ConsoleEventArgs args);
     public delegate List<string> ConsoleOptionsFetcher();
@@ -13,7 +13,7 @@ public class Terminal : MonoBehaviour
     static bool m_terminalInitialized;
     public readonly List<string> m_chatBuffer = new();
 
-    public sealed class ConsoleEventArgs
+    public sealed partial class ConsoleEventArgs
     {
         public readonly string[] Args;
         public readonly string FullLine;
@@ -25,7 +25,7 @@ public class Terminal : MonoBehaviour
             => index < Args.Length && int.TryParse(Args[index], out var value) ? value : defaultValue;
     }
 
-    public sealed class ConsoleCommand
+    public sealed partial class ConsoleCommand
     {
         public readonly string Command;
         public readonly string Description;
