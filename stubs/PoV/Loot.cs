@@ -126,7 +126,7 @@ namespace PassiveTree.Loot
             public TierDef Tier(string id) => Tiers.Find(t => t.Id == id);
         }
 
-        static readonly Dictionary<string, AffixDef> Affixes = new(StringComparer.Ordinal);
+        public static readonly Dictionary<string, AffixDef> Affixes = new(StringComparer.Ordinal);
         static bool loaded;
         /// <summary>What the readers found wrong, in order.</summary>
         public static List<string> Problems = new();

@@ -91,8 +91,9 @@ namespace UnityEngine
             return script;
         }
 
-        public static T FindObjectOfType<T>() where T : Object
-            => Behaviours.Live.OfType<T>().FirstOrDefault(x => x);
+        /// <summary>The live behaviours of the type in the scene.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object
+            => Behaviours.Live.OfType<T>().Where(x => x).ToArray();
     }
 
     public sealed partial class GameObject : Object
