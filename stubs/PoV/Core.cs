@@ -150,15 +150,15 @@ namespace PassiveTree
 
     public static partial class Preview
     {
-        /// <summary>A weapon's damage before defences: its damages by type, and the factor the
-        /// player's increases give them.</summary>
+        /// <summary>A weapon's damage before defences and before the attack's own multiplier, which
+        /// the readouts apply: its damages by type, and the factor the player's increases give them.</summary>
         public static float Total(ItemDrop.ItemData item, StatSet stats, Attack attack, out HitData.DamageTypes damage, out float factor)
         {
             damage = item.GetDamage();
-            factor = Math.Max(0f, 1f + (stats?.Get(StatId.DamagePct + "." + ModForm.Inc) ?? 0f));
+            factor = Factor(stats);
             float total = 0f;
             foreach (var type in DamageModel.All) total += DamageModel.Get(ref damage, type);
-            return total * factor * (attack?.m_damageMultiplier ?? 1f);
+            return total * factor;
         }
 
         public static float Total(ItemDrop.ItemData item, StatSet stats, Attack attack) => Total(item, stats, attack, out _, out _);
