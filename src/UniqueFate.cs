@@ -86,7 +86,10 @@ internal static class UniqueFate
         {
             var row = EligibleRoll(item, rerolled, unique, i);
             if (row is null) continue;
-            var range = unique.Affixes[i];
+            // Wayward's radius under the old slot-4 id rolls within OldWaywardRadius, as checked.
+            var range = unique == UniqueCatalog.Wayward && i == UniqueCatalog.WaywardRadiusIndex
+                && rerolled.Affixes.Exists(affix => affix.Def == unique.AffixSlotId(UniqueCatalog.OldWaywardRadiusSlot))
+                ? UniqueCatalog.OldWaywardRadius : unique.Affixes[i];
             // Counts the grid steps, e.g. min 10, max 20, step 2.5 gives 4 and rolls 10, 12.5, 15,
             // 17.5 or 20; when RollMax returns true the top step is taken, and the top step is set
             // to Max exactly.

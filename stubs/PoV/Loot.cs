@@ -527,9 +527,4 @@ namespace PassiveTree.Loot
             => item?.m_customData != null && item.m_customData.TryGetValue(Key, out var sealedIds)
                && sealedIds.Split(',').Contains(entry.Def);
     }
-
-    /// <summary>The rune actions on an item.</summary>
-    public static partial class RuneActions
-    {
-    }
 }
