@@ -231,12 +231,17 @@ public sealed partial class ZRoutedRpc
         handler(m_id, (ZPackage)Wire(parameters.Single(), typeof(ZPackage)));
     }
 
-    /// <summary>An RPC on an object, run by the network view that holds its ZDO.</summary>
+    /// <summary>An RPC on an object, run by the network view that holds its ZDO; this process plays
+    /// the target peer while the handler runs.</summary>
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
     {
         var view = ZNetScene.instance?.FindInstance(targetZDO);
         if (view == null) return;
-        view.HandleRoutedRPC(m_id, methodName, parameters.Select(p => Wire(p, p?.GetType())).ToArray());
+        long sender = m_id;
+        var received = parameters.Select(p => Wire(p, p?.GetType())).ToArray();
+        if (targetPeerID != Everybody) ZDOMan.SetSessionID(targetPeerID);
+        try { view.HandleRoutedRPC(sender, methodName, received); }
+        finally { ZDOMan.SetSessionID(sender); }
     }
 
     /// <summary>Writes a value as it goes over the wire and reads it back on the other side.</summary>
