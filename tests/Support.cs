@@ -36,20 +36,20 @@ namespace BeyondUniques.Tests
             return item;
         }
 
-        /// <summary>Puts the item on the player: a ring into the first ring cell, opened; anything
-        /// else into the inventory, equipped. A frame runs, so the worn rolls are read afresh.</summary>
+        /// <summary>Puts the item on the player as PoV's equipment does: a ring into the first ring
+        /// cell, opened; anything else into the inventory, equipped, and into the open cell of its
+        /// kind. A frame runs, so the worn rolls are read afresh.</summary>
         internal static ItemDrop.ItemData Wear(Player player, ItemDrop.ItemData item)
         {
-            if (item.m_dropPrefab.name == UniqueCatalog.Wayward.Prefab)
-            {
-                Equipment.Put(player, "ring.left", item);
-                Equipment.SetOpen(player, "ring.left", true);
-            }
-            else
+            var kind = UniqueCatalog.All.Single(u => u.Prefab == item.m_dropPrefab.name).Kind;
+            var cell = kind == "ring" ? "ring.left" : kind == "helmet" ? "helmet" : kind;
+            if (kind != "ring")
             {
                 player.GetInventory().AddItem(item);
                 player.EquipItem(item);
             }
+            Equipment.Put(player, cell, item);
+            Equipment.SetOpen(player, cell, true);
             Frame.Run();
             return item;
         }

@@ -45,7 +45,7 @@ namespace Valheiman.Api
         }
     }
 
-    public enum CellKind { Ring, Trinket, Amulet, Jewel }
+    public enum CellKind { Ring, Trinket, Amulet, Helmet, Chest, Legs }
 
     public sealed partial class Cell
     {
@@ -65,8 +65,8 @@ namespace Valheiman.Api
         public static bool On { get; set; } = true;
         public static IReadOnlyList<Cell> Cells { get; } = new[]
         {
-            new Cell("ring.left", CellKind.Ring), new Cell("ring.right", CellKind.Ring),
-            new Cell("trinket", CellKind.Trinket), new Cell("amulet", CellKind.Amulet)
+            new Cell("ring.left", CellKind.Ring), new Cell("ring.right", CellKind.Ring), new Cell("trinket", CellKind.Trinket),
+            new Cell("amulet", CellKind.Amulet), new Cell("helmet", CellKind.Helmet), new Cell("chest", CellKind.Chest), new Cell("legs", CellKind.Legs)
         };
 
         static Slot SlotOf(Player player, string cell)

@@ -83,16 +83,14 @@ namespace UnityEngine
             }
             var script = (Object)Activator.CreateInstance(type, true);
             script.name = name;
-            for (var t = type; t != null && t.Namespace != "UnityEngine"; t = t.BaseType)
-                foreach (var field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (field.IsPublic && !field.IsDefined(typeof(NonSerializedAttribute), false) && !field.IsInitOnly || field.IsDefined(typeof(SerializeField), false))
-                        field.SetValue(script, field.GetValue(this));
+            foreach (var field in Serialized.Of(type, typeof(MonoBehaviour), false)) field.SetValue(script, field.GetValue(this));
             if (this is Behaviour behaviour) ((Behaviour)script).enabled = behaviour.enabled;
             return script;
         }
 
-        public static T FindObjectOfType<T>() where T : Object
-            => Behaviours.Live.OfType<T>().FirstOrDefault(x => x);
+        /// <summary>The live behaviours of the type in the scene.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object
+            => Behaviours.Live.OfType<T>().Where(x => x).ToArray();
     }
 
     public sealed partial class GameObject : Object
@@ -386,51 +384,61 @@ namespace UnityEngine
     /// cloned deeply, references to objects inside the copied hierarchy point at their copies.</summary>
     static class Serialized
     {
-        internal static void Remap(Component component, Dictionary<object, object> map)
+        const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+        /// <summary>A type Unity serialises: primitives, strings, enums, engine objects, the
+        /// project's [Serializable] types, and arrays or lists of those.</summary>
+        static bool Kept(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
+            || t.IsArray && Kept(t.GetElementType())
+            || t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) && Kept(t.GetGenericArguments()[0])
+            || t.IsDefined(typeof(SerializableAttribute), false) && t.Namespace?.StartsWith("System") != true;
+
+        /// <summary>A field Unity serialises: a public or [SerializeField] field of such a type.</summary>
+        internal static bool Kept(FieldInfo f) => !f.IsInitOnly && Kept(f.FieldType)
+            && (f.IsPublic && !f.IsDefined(typeof(NonSerializedAttribute), false) || f.IsDefined(typeof(SerializeField), false));
+
+        internal static IEnumerable<FieldInfo> Of(Type type, Type stop, bool all)
         {
-            for (var type = component.GetType(); type != typeof(Component) && type != null; type = type.BaseType)
-                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    if (field.DeclaringType == typeof(MonoBehaviour)) continue;
-                    field.SetValue(component, Copy(field.GetValue(component), map, 0));
-                }
+            for (var t = type; t != null && t != stop && t != typeof(object); t = t.BaseType)
+                foreach (var field in t.GetFields(Fields))
+                    if (all || Kept(field)) yield return field;
         }
 
-        static object Copy(object value, Dictionary<object, object> map, int depth)
+        /// <summary>Points the copy's references into the copied hierarchy and copies its data: an
+        /// engine component in whole, a script in the fields Unity serialises.</summary>
+        internal static void Remap(Component component, Dictionary<object, object> map)
         {
-            if (value is null || depth > 8) return value;
+            bool engine = component.GetType().Namespace == "UnityEngine";
+            foreach (var field in Of(component.GetType(), engine ? typeof(Component) : typeof(MonoBehaviour), engine))
+                field.SetValue(component, Copy(field.GetValue(component), map));
+        }
+
+        static object Copy(object value, Dictionary<object, object> map)
+        {
+            if (value is null) return null;
             if (value is Object unity) return map.TryGetValue(unity, out var mapped) ? mapped : value;
             var type = value.GetType();
-            if (type.IsPrimitive || type.IsEnum || value is string || value is Delegate) return value;
-            bool list = type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>);
-            if (!list && !type.IsArray && type.Namespace?.StartsWith("System") == true) return value;
+            if (type.IsPrimitive || type.IsEnum || value is string || !Kept(type)) return value;
             if (map.TryGetValue(value, out var seen)) return seen;
             if (value is Array array)
             {
-                var element = type.GetElementType();
-                if (element.IsPrimitive || element.IsEnum || element == typeof(string)) { var plain = (Array)array.Clone(); map[value] = plain; return plain; }
-                var copy = Array.CreateInstance(element, array.Length);
+                var copy = Array.CreateInstance(type.GetElementType(), array.Length);
                 map[value] = copy;
-                for (int i = 0; i < array.Length; i++) copy.SetValue(Copy(array.GetValue(i), map, depth + 1), i);
+                for (int i = 0; i < array.Length; i++) copy.SetValue(Copy(array.GetValue(i), map), i);
                 return copy;
             }
-            if (list)
+            if (value is IList list)
             {
                 var items = (IList)Activator.CreateInstance(type);
                 map[value] = items;
-                foreach (var item in (IList)value) items.Add(Copy(item, map, depth + 1));
+                foreach (var item in list) items.Add(Copy(item, map));
                 return items;
             }
-            if (!type.IsDefined(typeof(SerializableAttribute), false) || type.IsValueType && IsPlain(type)) return value;
-            var clone = type.IsValueType ? value : typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(value, null);
-            map[value] = clone;
-            for (var t = type; t != null && t != typeof(object); t = t.BaseType)
-                foreach (var field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    field.SetValue(clone, Copy(field.GetValue(clone), map, depth + 1));
+            // A data object is made afresh, so what Unity does not serialise keeps its initial value.
+            var clone = type.IsValueType ? value : Activator.CreateInstance(type, true);
+            if (!type.IsValueType) map[value] = clone;
+            foreach (var field in Of(type, null, false)) field.SetValue(clone, Copy(field.GetValue(value), map));
             return clone;
         }
-
-        static bool IsPlain(Type type) => type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-            .All(f => f.FieldType.IsPrimitive || f.FieldType.IsEnum || f.FieldType.IsValueType && IsPlain(f.FieldType));
     }
 }

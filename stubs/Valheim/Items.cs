@@ -26,7 +26,7 @@ public partial class ItemDrop : MonoBehaviour
         public int m_worldLevel;
         public bool m_equipped;
         public SharedData m_shared = new();
-        public GameObject m_dropPrefab;
+        [NonSerialized] public GameObject m_dropPrefab;
         public Dictionary<string, string> m_customData = new();
 
         public ItemData Clone()
