@@ -339,14 +339,14 @@ internal static class UniqueEffects
     }
 
     /// <summary>
-    /// __args[0] is the summoning player and __args[4] is the Character by-ref argument, read after
-    /// Summon has filled it; only a successful summon by the local player is marked.
+    /// __0 is the summoning player and __4 is the Character by-ref argument, read after Summon has
+    /// filled it; only a successful summon by the local player is marked.
     /// </summary>
-    private static void FinishSummon(object[] __args, bool __result)
+    private static void FinishSummon(Player __0, Character __4, bool __result)
     {
         if (TwinReservations.DirectTwin && __result
-            && __args[0] is Player player && player == Player.m_localPlayer
-            && __args[4] is Character minion) MarkTwin(minion);
+            && __0 is Player player && player == Player.m_localPlayer
+            && __4 is Character minion) MarkTwin(minion);
     }
 
     /// <summary>
