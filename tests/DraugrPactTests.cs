@@ -1,5 +1,5 @@
-// The Draugr Pact (issue 6) and what its tests share with Einherjar's: staves, casts, summons and
-// the clean-up that leaves no creature, reservation, stat or worn unique behind.
+// The Draugr Pact (issue 6), after what its tests share with Einherjar's: staves, casts, summons
+// and a clean-up leaving no creature, reservation, stat or worn unique behind.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,7 +17,7 @@ namespace BeyondUniques.Tests
         readonly Dictionary<string, float> saved = new();
         static GameObject spawner;
 
-        /// <summary>A game staff's summon: its spawn ability brings one boar.</summary>
+        /// <summary>A game staff's spawn ability: one boar.</summary>
         protected static GameObject Spawner => spawner ??= Build(GameObject.Prefab("TestSpawner"), p => p.AddComponent<SpawnAbility>().m_spawnPrefab = [ZNetScene.instance.GetPrefab("Boar")]);
 
         protected static GameObject Build(GameObject prefab, Action<GameObject> parts) { parts(prefab); return prefab; }
@@ -45,8 +45,7 @@ namespace BeyondUniques.Tests
 
         protected Attack Attack(ItemDrop.ItemData staff, Humanoid by = null) { var attack = new Attack(); attack.Start(by ?? player, staff); return attack; }
 
-        /// <summary>A game staff's summon where the game runs PoV's patches: the cast, the count when
-        /// the spawn ability runs, then a claim of each creature it spawned.</summary>
+        /// <summary>A game staff's summon, with PoV's patches called where the game runs them.</summary>
         protected List<Character> CastVanilla(ItemDrop.ItemData staff, Action sized = null)
         {
             StarterStaves.Vanilla_Cast.Prefix(Attack(staff));
@@ -108,7 +107,7 @@ namespace BeyondUniques.Tests
         }
 
         [Fact]
-        public void GatesAskHalfTheCostForTheWearerAndAllOfItUnderTheThroneSaveForOtherGameStaves()
+        public void GatesAskHalfForTheWearerAndAllUnderTheThroneSaveForOtherGameStaves()
         {
             var skeleton = Staff("StaffSkeleton", Spawner);
             bool Pov() => StarterStaves.Summon_Gate.Prefix(Attack(staff), player, staff);

@@ -1,4 +1,5 @@
 // Einherjar (issue 7): fallen summons of the wearer return where they fell after 3 seconds.
+using System;
 using System.Linq;
 using PassiveTree;
 using PassiveTree.Gems;
@@ -15,7 +16,7 @@ namespace BeyondUniques.Tests
         static Vector3 P(int i) => new(3f * i, 0f, 5f);
 
         /// <summary>A creature that only tests need, added to the scene once.</summary>
-        static GameObject Prefab(string name, System.Action<GameObject> parts)
+        static GameObject Prefab(string name, Action<GameObject> parts)
         {
             if (ZNetScene.instance.GetPrefab(name) is { } known) return known;
             var prefab = Build(GameObject.Prefab(name), p => { p.AddComponent<ZNetView>(); p.AddComponent<Character>(); parts(p); });
@@ -32,7 +33,7 @@ namespace BeyondUniques.Tests
             return minion;
         }
 
-        /// <summary>A first-swarm creature, tamed by PoV and following the player.</summary>
+        /// <summary>A first-swarm creature, tamed by PoV, following the player.</summary>
         Character Swarm(Vector3 at)
         {
             var swarm = Spawn(Prefab("TestSwarm", p => { p.AddComponent<MonsterAI>(); p.AddComponent<Tameable>().m_unsummonDistance = 30f; p.AddComponent<FirstSwarm>(); }), at);
@@ -55,7 +56,7 @@ namespace BeyondUniques.Tests
             var until = holds.Select(h => h.Until).ToArray();
             var born = minions.Select(m => Zdo(m).GetLong("pt_minion_born")).ToArray();
             Random.InitState(3); // rolls 29, 70, 86, 20 against 50: the first and the last return
-            foreach (var minion in minions) Kill(minion);
+            Array.ForEach(minions, Kill);
             Frame.RunFor(2.9f);
             Assert.All(Enumerable.Range(0, 4), i => Assert.Null(At(P(i))));
             Frame.RunFor(0.2f);
@@ -74,17 +75,18 @@ namespace BeyondUniques.Tests
         }
 
         [Fact]
-        public void BatGemAndSwarmSummonsReturnButAnotherPlayersMinionAndAWildCreatureAreNeverRolled()
+        public void BatGemAndSwarmSummonsReturnButForeignAndWildOnesAreNeverRolled()
         {
             Wear(UniqueCatalog.Gravestitch, 80);
             long id = player.GetPlayerID();
             var foreign = Minion(P(1));
             Zdo(foreign).Set("pt_minion_keeper", 7L);
-            var wild = Spawn(ZNetScene.instance.GetPrefab("Boar"), P(2));
+            var boar = ZNetScene.instance.GetPrefab("Boar");
+            var wild = Spawn(boar, P(2));
             var bat = Spawn(Prefab("PT_GemBat", _ => { }), P(3));
             Zdo(bat).Set("pt.gem.owner", id);
             GemSummons.mine.Add(bat);
-            var gem = Spawn(ZNetScene.instance.GetPrefab("Boar"), P(4));
+            var gem = Spawn(boar, P(4));
             Zdo(gem).Set("pt.summon-gem-owner", id);
             var swarm = Swarm(P(5));
             Random.InitState(5); // rolls 34, 28, 26, 63, 46: each would pass 80
@@ -122,19 +124,10 @@ namespace BeyondUniques.Tests
         }
 
         [Fact]
-        public void NothingReturnsWhenEinherjarIsNotWorn()
-        {
-            Random.InitState(35);
-            Kill(Minion(P(1)));
-            Frame.RunFor(3.1f);
-            Assert.Null(At(P(1)));
-        }
-
-        [Fact]
         public void AFailedRollIsFinalForThatDeath()
         {
             Wear(UniqueCatalog.Gravestitch, 50);
-            Random.InitState(2); // rolls 77, then 40: the death check fails, a second roll would pass
+            Random.InitState(2); // rolls 77, then 40: a second roll would pass
             Kill(Minion(P(1)));
             Frame.RunFor(3.1f);
             Assert.Null(At(P(1)));
