@@ -158,6 +158,7 @@ namespace BeyondUniques.Tests
             var minions = Enumerable.Range(0, 9).Select(i => Minion(P(i))).ToList();
             Random.InitState(35); // the first nine rolls are all below 80
             minions.ForEach(Kill);
+            Frame.Run();
             int Back() => Enumerable.Range(0, 9).Count(i => At(P(i)) != null);
             for (int frame = 0; frame < 200 && Back() == 0; frame++) Frame.Run();
             Assert.Equal(8, Back());

@@ -82,6 +82,7 @@ namespace BeyondUniques.Tests
             {
                 Gear.Wear(other, Gear.Make(UniqueCatalog.Hollowheart, (0, 30f)));
                 other.Damage(new HitData { m_damage = { m_damage = 100f } });
+                Frame.Run();
                 Assert.True(other.IsDead());
                 Assert.Equal(0f, Shield());
             }

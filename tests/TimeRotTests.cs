@@ -53,6 +53,16 @@ public sealed class TimeRotTests : IDisposable
     }
 
     [Fact]
+    public void AKillingBlowBuildsNothing()
+    {
+        Stat(Extra, 1.5f);
+        var enemy = Enemy();
+        enemy.SetHealth(30f); // a full gauge of Void, and death
+        Hits(enemy, 1);
+        Assert.Equal(0, Stacks(enemy));
+    }
+
+    [Fact]
     public void TheGaugeFillsFromBaseHealthIsDroppedOnANewOwnerDecaysAfterThreeSecondsAndIsSlowerOnBosses()
     {
         Stat(Extra, .75f); // 15 Void: 0.6 of a gauge against base health 100

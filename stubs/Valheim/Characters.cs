@@ -138,7 +138,6 @@ public partial class Character : MonoBehaviour
         float damage = hit.m_damage.GetTotalDamage() - (IsPlayer() ? hit.m_damage.m_nonPlayer : 0f);
         SetHealth(GetHealth() - damage);
         if (hit.m_statusEffectHash != 0) m_seman.AddStatusEffect(hit.m_statusEffectHash);
-        CheckDeath();
     }
 
     void CheckDeath()
