@@ -22,7 +22,7 @@ namespace BeyondUniques.Tests
                 bolt.AddComponent<Projectile>().m_damage.m_fire = 10f;
                 ZNetScene.instance.AddPrefab(bolt);
             }
-            bow = Item("Bow");
+            bow = Gear.Make("Bow");
             staff = new ItemDrop.ItemData();
             staff.m_shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
             staff.m_shared.m_skillType = Skills.SkillType.ElementalMagic;
@@ -37,14 +37,6 @@ namespace BeyondUniques.Tests
             player.transform.position = Vector3.zero;
         }
 
-        static ItemDrop.ItemData Item(string prefab)
-        {
-            var drop = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), Vector3.zero, Quaternion.identity);
-            var item = drop.GetComponent<ItemDrop>().m_itemData;
-            ZNetScene.instance.Destroy(drop);
-            return item;
-        }
-
         ItemDrop.ItemData WearRing(float duration = 15f, float radius = 3f)
             => Gear.Wear(player, Gear.Make(UniqueCatalog.Wayward, (0, duration), (4, radius)));
 
@@ -54,7 +46,7 @@ namespace BeyondUniques.Tests
             var before = UnityEngine.Object.FindObjectsOfType<Projectile>();
             if (weapon == bow && player.GetInventory().GetAmmoItem("$ammo_arrows") == null)
             {
-                var arrows = Item("ArrowWood");
+                var arrows = Gear.Make("ArrowWood");
                 arrows.m_stack = 20;
                 player.GetInventory().AddItem(arrows);
             }

@@ -73,8 +73,6 @@ namespace PassiveTree
             }
         }
 
-        public bool IsAllocated(string node) => allocated.Contains(node);
-
         /// <summary>Takes a node of the tree and adds its rows to the stats.</summary>
         public bool Allocate(string node)
         {

@@ -15,7 +15,6 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
         public static float deltaTime { get; internal set; } = Frame.Step;
         public static float fixedDeltaTime { get; set; } = Frame.Step;
-        public static float timeScale { get; set; } = 1f;
     }
 
     /// <summary>The host's frame driver: each frame advances the clocks by one physics step and runs

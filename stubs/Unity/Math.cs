@@ -141,7 +141,6 @@ namespace UnityEngine
     public static partial class Mathf
     {
         public const float Deg2Rad = MathF.PI / 180f;
-        public const float Rad2Deg = 180f / MathF.PI;
         public const float PI = MathF.PI;
         public static float Max(float a, float b) => a > b ? a : b;
         public static float Min(float a, float b) => a < b ? a : b;
@@ -157,8 +156,6 @@ namespace UnityEngine
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static int RoundToInt(float v) => (int)MathF.Round(v, MidpointRounding.ToEven);
-        public static int FloorToInt(float v) => (int)MathF.Floor(v);
-        public static bool Approximately(float a, float b) => MathF.Abs(b - a) < Max(1e-6f * Max(MathF.Abs(a), MathF.Abs(b)), float.Epsilon * 8);
 
         /// <summary>Classic gradient noise in 0..1, from a fixed permutation of 256 entries.</summary>
         public static float PerlinNoise(float x, float y)

@@ -20,7 +20,6 @@ namespace UnityEngine
         public string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => id;
         public override string ToString() => name;
         public override int GetHashCode() => id;
         public override bool Equals(object other) => other is Object o ? ReferenceEquals(this, o) : other == null && destroyed;
@@ -43,8 +42,6 @@ namespace UnityEngine
                 default: target.destroyed = true; break;
             }
         }
-
-        public static void DestroyImmediate(Object target) => Destroy(target);
 
         public static T Instantiate<T>(T original) where T : Object => (T)Copy(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Copy(original, parent);
@@ -150,7 +147,6 @@ namespace UnityEngine
             component = GetComponent<T>();
             return component != null && !(component is Object o && !o);
         }
-        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>() => GetComponentsInChildren<T>(false).FirstOrDefault();
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
@@ -255,20 +251,16 @@ namespace UnityEngine
     public partial class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject && gameObject.activeInHierarchy;
     }
 
     public partial class MonoBehaviour : Behaviour
     {
         internal readonly List<Behaviours.Scheduled> invokes = new();
 
-        public void Invoke(string method, float delay) => InvokeRepeating(method, delay, 0f);
         public void InvokeRepeating(string method, float time, float repeatRate)
             => invokes.Add(new Behaviours.Scheduled(method, Time.time + time, repeatRate));
         public bool IsInvoking(string method) => invokes.Exists(i => i.Method == method);
-        public bool IsInvoking() => invokes.Count > 0;
         public void CancelInvoke(string method) => invokes.RemoveAll(i => i.Method == method);
-        public void CancelInvoke() => invokes.Clear();
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -277,7 +269,6 @@ namespace UnityEngine
             coroutine.Step();
             return coroutine;
         }
-        public void StopAllCoroutines() => Behaviours.Coroutines.RemoveAll(c => c.Owner == this);
 
         internal override object CloneObject()
         {
@@ -330,7 +321,7 @@ namespace UnityEngine
         public void Reset() { }
     }
 
-    public sealed partial class Transform : Component, IEnumerable
+    public sealed partial class Transform : Component
     {
         internal Transform parentTransform;
         internal List<Transform> children = new();
@@ -339,9 +330,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Vector3 localPosition { get => local; set => local = value; }
         public Quaternion localRotation { get => localRotation_; set => localRotation_ = value; }
@@ -356,8 +344,6 @@ namespace UnityEngine
             set => localRotation_ = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -369,8 +355,6 @@ namespace UnityEngine
             newParent?.children.Add(this);
             if (worldPositionStays) { position = world; rotation = worldRotation; }
         }
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public Transform Find(string childName) => children.FirstOrDefault(c => c.name == childName);
 
         internal override object CloneObject()
         {

@@ -309,8 +309,4 @@ namespace UnityEngine
         public float height { get; set; } = 2f;
     }
 
-    public partial class Rigidbody : Component
-    {
-        public Vector3 velocity { get; set; }
-    }
 }

@@ -94,13 +94,12 @@ namespace UnityEngine
         public Color32[] GetPixels32() { Readable(); return pixels.Select(c => (Color32)c).ToArray(); }
         public void SetPixels(Color[] colors) { Readable(); Fill(colors); }
         public void SetPixels32(Color32[] colors) { Readable(); Fill(colors.Select(c => (Color)c).ToArray()); }
+        public Color GetPixel(int x, int y) { Readable(); return pixels[y * width + x]; }
         void Fill(Color[] colors)
         {
             if (colors.Length != pixels.Length) throw new ArgumentException("Array size does not match the texture.");
             pixels = (Color[])colors.Clone();
         }
-        public Color GetPixel(int x, int y) { Readable(); return pixels[y * width + x]; }
-        public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             if (makeNoLongerReadable) readable = false;
@@ -298,7 +297,6 @@ namespace UnityEngine
             if (!slots.TryGetValue(materialIndex, out var slot)) slots[materialIndex] = slot = new PropertyValues();
             slot.CopyFrom(properties.values);
         }
-        public bool HasPropertyBlock() => !whole.Empty || slots.Values.Any(s => !s.Empty);
 
         internal override object CloneObject()
         {
@@ -313,7 +311,6 @@ namespace UnityEngine
     public sealed partial class SpriteRenderer : Renderer
     {
         public Color color { get; set; } = Color.white;
-        public Sprite sprite { get; set; }
     }
 
     public sealed partial class TrailRenderer : Renderer
@@ -331,6 +328,5 @@ namespace UnityEngine
     public sealed partial class Light : Behaviour
     {
         public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
     }
 }

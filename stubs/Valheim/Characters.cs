@@ -333,14 +333,12 @@ public partial class ZSyncAnimation : MonoBehaviour
     }
 
     public void SetSpeed(float speed) => m_animator.speed = speed;
-    public float GetSpeed() => m_animator.speed;
 }
 
 public partial class BaseAI : MonoBehaviour
 {
     protected Character m_character;
     protected ZNetView m_nview;
-    bool m_alerted;
 
     protected virtual void Awake()
     {
@@ -363,10 +361,8 @@ public partial class BaseAI : MonoBehaviour
 
     public void Alert()
     {
-        m_alerted = true;
         if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_alert, true);
     }
-    public bool IsAlerted() => m_alerted;
 }
 
 public partial class MonsterAI : BaseAI

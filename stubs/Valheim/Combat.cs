@@ -132,8 +132,6 @@ public partial class Projectile : MonoBehaviour, IProjectile
         m_damage = hitData.m_damage;
     }
 
-    public Vector3 GetVelocity() => m_vel;
-
     void FixedUpdate()
     {
         if (m_nview == null || !m_nview.IsValid()) return;

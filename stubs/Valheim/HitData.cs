@@ -63,7 +63,6 @@ public partial class HitData
         public float m_nonPlayer;
 
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit + m_nonPlayer;
-        public bool IsZero() => GetTotalDamage() == 0f && m_chop == 0f && m_pickaxe == 0f;
 
         public void Add(DamageTypes other, int multiplier = 1)
         {

@@ -47,8 +47,6 @@ public partial class ItemDrop : MonoBehaviour
             if (quality > 1) damage.Add(m_shared.m_damagesPerLevel, quality - 1);
             return damage;
         }
-
-        public float GetMaxDurability() => m_shared.m_maxDurability + Math.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
     }
 
     [Serializable]
@@ -59,7 +57,6 @@ public partial class ItemDrop : MonoBehaviour
         public Sprite[] m_icons = Array.Empty<Sprite>();
         public bool m_useDurability;
         public float m_maxDurability = 100f;
-        public float m_durabilityPerLevel = 50f;
         public float m_armor;
         public Skills.SkillType m_skillType = Skills.SkillType.None;
         public HitData.DamageTypes m_damages;

@@ -79,15 +79,13 @@ public sealed partial class ZDO
     int prefab;
     public ZDOID m_uid;
     public ushort OwnerRevision { get; private set; }
-    public uint DataRevision { get; private set; }
     internal bool Valid = true;
 
     internal ZDO(ZDOID uid, long owner) { m_uid = uid; this.owner = owner; }
 
     public int GetPrefab() => prefab;
-    public void SetPrefab(int value) { prefab = value; DataRevision++; }
+    public void SetPrefab(int value) => prefab = value;
     public long GetOwner() => owner;
-    public bool HasOwner() => owner != 0;
     public bool IsOwner() => ZDOMan.instance != null && owner == ZDOMan.GetSessionID();
     public void SetOwner(long uid)
     {
@@ -97,13 +95,12 @@ public sealed partial class ZDO
     }
     public bool IsValid() => Valid;
 
-    void Changed() => DataRevision++;
-    public void Set(int hash, float value) { floats[hash] = value; Changed(); }
-    public void Set(int hash, int value) { ints[hash] = value; Changed(); }
-    public void Set(int hash, long value) { longs[hash] = value; Changed(); }
-    public void Set(int hash, bool value) { ints[hash] = value ? 1 : 0; Changed(); }
-    public void Set(int hash, string value) { strings[hash] = value; Changed(); }
-    public void Set(int hash, Vector3 value) { vecs[hash] = value; Changed(); }
+    public void Set(int hash, float value) => floats[hash] = value;
+    public void Set(int hash, int value) => ints[hash] = value;
+    public void Set(int hash, long value) => longs[hash] = value;
+    public void Set(int hash, bool value) => ints[hash] = value ? 1 : 0;
+    public void Set(int hash, string value) => strings[hash] = value;
+    public void Set(int hash, Vector3 value) => vecs[hash] = value;
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
@@ -185,27 +182,17 @@ public sealed partial class ZPackage
     public byte[] GetArray() => stream.ToArray();
 
     public void Write(int value) => writer.Write(value);
-    public void Write(uint value) => writer.Write(value);
     public void Write(long value) => writer.Write(value);
     public void Write(float value) => writer.Write(value);
-    public void Write(bool value) => writer.Write(value);
-    public void Write(byte value) => writer.Write(value);
-    public void Write(string value) => writer.Write(value ?? "");
     public void Write(Vector3 value) { writer.Write(value.x); writer.Write(value.y); writer.Write(value.z); }
-    public void Write(Quaternion value) { writer.Write(value.x); writer.Write(value.y); writer.Write(value.z); writer.Write(value.w); }
     public void Write(ZDOID id) { writer.Write(id.UserID); writer.Write(id.ID); }
     public void Write(byte[] data) { writer.Write(data.Length); writer.Write(data); }
     public void Write(ZPackage package) => Write(package.GetArray());
 
     public int ReadInt() => reader.ReadInt32();
-    public uint ReadUInt() => reader.ReadUInt32();
     public long ReadLong() => reader.ReadInt64();
     public float ReadSingle() => reader.ReadSingle();
-    public bool ReadBool() => reader.ReadBoolean();
-    public byte ReadByte() => reader.ReadByte();
-    public string ReadString() => reader.ReadString();
     public Vector3 ReadVector3() => new(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
-    public Quaternion ReadQuaternion() => new(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
     public ZDOID ReadZDOID() => new(reader.ReadInt64(), reader.ReadUInt32());
     public byte[] ReadByteArray() => reader.ReadBytes(reader.ReadInt32());
     public ZPackage ReadPackage() => new(ReadByteArray());
@@ -291,7 +278,6 @@ public partial class ZNet : MonoBehaviour
 
     public DateTime GetTime() => new(Epoch + (long)(Time.time * (double)TimeSpan.TicksPerSecond), DateTimeKind.Utc);
     public double GetTimeSeconds() => GetTime().Ticks / (double)TimeSpan.TicksPerSecond;
-    public bool IsServer() => true;
 }
 
 public partial class ZNetView : MonoBehaviour
@@ -321,7 +307,6 @@ public partial class ZNetView : MonoBehaviour
     internal void ResetZDO() => m_zdo = null;
 
     public void Register<T>(string name, Action<long, T> handler) => rpcs[name] = handler;
-    public void Register<T1, T2>(string name, Action<long, T1, T2> handler) => rpcs[name] = handler;
 
     /// <summary>Sends the RPC to the owner of this object's ZDO.</summary>
     public void InvokeRPC(string method, params object[] parameters)
