@@ -209,7 +209,7 @@ internal static class TimeRotSmoke
         // The spread follows the body: a radius of 1 gives 0.55, and a radius of 4 would give 2.2
         // but is capped at 1.25.
         ParticleSystem.ShapeModule shape = particle.shape; shape.shapeType = ParticleSystemShapeType.Sphere; shape.radius = Mathf.Clamp(character.GetRadius() * .55f, .25f, 1.25f);
-        ParticleSystem.VelocityOverLifetimeModule velocity = particle.velocityOverLifetime; velocity.enabled = true; velocity.space = ParticleSystemSimulationSpace.World; velocity.y = new ParticleSystem.MinMaxCurve(.36f, .72f);
+        ParticleSystem.VelocityOverLifetimeModule velocity = particle.velocityOverLifetime; velocity.enabled = true; velocity.space = ParticleSystemSimulationSpace.World; velocity.x = new ParticleSystem.MinMaxCurve(0f, 0f); velocity.y = new ParticleSystem.MinMaxCurve(.36f, .72f); velocity.z = new ParticleSystem.MinMaxCurve(0f, 0f);
         ParticleSystem.ColorOverLifetimeModule color = particle.colorOverLifetime; color.enabled = true;
         // Alpha rises from 0 to full at 22% of a particle's life and then fades to 0 by the end.
         Gradient gradient = new(); gradient.SetKeys(new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) }, new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, .22f), new GradientAlphaKey(0f, 1f) });

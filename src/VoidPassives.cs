@@ -67,15 +67,16 @@ internal static class VoidPassives
             MinLevel = 20,
             ItemTags = { "weapon" }
         };
-        // Increased damage rolls 10 to 20 as a suffix, on weapons and trinkets, from level 35.
+        // Increased damage rolls 10 to 20 percent as a suffix, on weapons and trinkets, from level
+        // 35, as a fraction like the nodes' rows.
         Valheiman.Api.CustomAffix increased = new()
         {
             Id = Prefix + "gear-increased",
             Attribute = Attribute(VoidStat.Increased),
             Prefix = false,
-            Min = 10f,
-            Max = 20f,
-            Step = 1f,
+            Min = .1f,
+            Max = .2f,
+            Step = .01f,
             Weight = 60f,
             MinLevel = 35,
             ItemTags = { "weapon", "trinket" }

@@ -165,8 +165,8 @@ namespace BeyondUniques.Tests
             try
             {
                 VoidPassives.EnableGearRolls();
-                Assert.Equal(new[] { "gear-flat flat prefix 3..9 weapon 20", "gear-increased increased suffix 10..20 weapon+trinket 35" },
-                    VoidAffixes.Select(a => $"{a.Id[VoidPassives.Prefix.Length..]} {a.Attribute[VoidPassives.Prefix.Length..]} {(a.Prefix ? "prefix" : "suffix")} {a.Min}..{a.Max} {string.Join("+", a.ItemTags)} {a.MinLevel}"));
+                Assert.Equal(new[] { "gear-flat flat prefix 3..9/1 weapon 20", "gear-increased increased suffix 0.1..0.2/0.01 weapon+trinket 35" },
+                    VoidAffixes.Select(a => $"{a.Id[VoidPassives.Prefix.Length..]} {a.Attribute[VoidPassives.Prefix.Length..]} {(a.Prefix ? "prefix" : "suffix")} {a.Min}..{a.Max}/{a.Step} {string.Join("+", a.ItemTags)} {a.MinLevel}"));
             }
             finally
             {
