@@ -1,4 +1,4 @@
-// The Draugr Pact (issue 6), after what its tests share with Einherjar's: staves, casts, summons
+// The Draugr Pact, after what its tests share with Einherjar's: staves, casts, summons
 // and a clean-up leaving no creature, reservation, stat or worn unique behind.
 using System;
 using System.Collections.Generic;

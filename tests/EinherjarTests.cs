@@ -1,4 +1,4 @@
-// Einherjar (issue 7): fallen summons of the wearer return where they fell after 3 seconds.
+// Einherjar: fallen summons of the wearer return where they fell after 3 seconds.
 using System;
 using System.Linq;
 using PassiveTree;
