@@ -541,6 +541,6 @@ namespace BeyondUniques {
     /// Gives 4 rad/s up to radius 2, then inverse to the radius: radius 4 gives 2 rad/s, keeping
     /// the linear speed at 8 units/s beyond radius 2.
     /// </summary>
-    internal static float RadiansPerSecond(float radius) => OriginalRadiansPerSecond * DefaultRadius / Math.Max(2f, radius);
+    internal static float RadiansPerSecond(float radius) => OriginalRadiansPerSecond * DefaultRadius / Math.Max(DefaultRadius, radius);
   }
 }

@@ -118,7 +118,7 @@ namespace BeyondUniques
                 // Wayward also registers the slot-4 radius line under AffixSlotId(4). It gets no
                 // row, so new gear does not carry it, but the catalog still knows it, and ReadRoll
                 // accepts it as the legacy radius ID.
-                if (unique == UniqueCatalog.Wayward) ParseAffix(unique, UniqueCatalog.OldWaywardRadius, unique.AffixSlotId(4), 4);
+                if (unique == UniqueCatalog.Wayward) ParseAffix(unique, UniqueCatalog.OldWaywardRadius, unique.AffixSlotId(UniqueCatalog.OldWaywardRadiusSlot), UniqueCatalog.WaywardRadiusIndex);
                 gear.Add(unique, CreateGear(unique, rows));
             }
             // Added only once all affixes parsed, and before the gear definitions that name them
@@ -300,10 +300,10 @@ namespace BeyondUniques
             // Other prefabs, and items that use durability and have none left, contribute nothing.
             if (item == null || item.m_dropPrefab == null || item.m_dropPrefab.name != unique.Prefab || item.m_shared.m_useDurability && item.m_durability <= 0f) return default;
             var primary = unique.AffixId(0);
-            var radiusId = ReferenceEquals(unique, UniqueCatalog.Wayward) ? unique.AffixId(4) : null;
-            var legacyRadiusId = radiusId == null ? null : unique.AffixSlotId(4);
+            var radiusId = ReferenceEquals(unique, UniqueCatalog.Wayward) ? unique.AffixId(UniqueCatalog.WaywardRadiusIndex) : null;
+            var legacyRadiusId = radiusId == null ? null : unique.AffixSlotId(UniqueCatalog.OldWaywardRadiusSlot);
             // Radius defaults to 2 when a primary roll exists but no radius affix is found.
-            float value = 0f, radius = 2f;
+            float value = 0f, radius = OrbitRules.DefaultRadius;
             foreach (var affix in Items.Affixes(item))
             {
                 // A primary affix counts only inside the first stat line's Min..Max range;

@@ -142,9 +142,9 @@ internal static class UniqueFate
 
         // Wayward's slot 4 may also be stored under the id from AffixSlotId; that entry is checked
         // against OldWaywardRadius, and having both ids rejects the roll.
-        if (unique == UniqueCatalog.Wayward && index == 4)
+        if (unique == UniqueCatalog.Wayward && index == UniqueCatalog.WaywardRadiusIndex)
         {
-            string legacyId = unique.AffixSlotId(4);
+            string legacyId = unique.AffixSlotId(UniqueCatalog.OldWaywardRadiusSlot);
             int legacy = affixes.FindIndex(affix => affix.Def == legacyId);
             if (legacy >= 0)
             {

@@ -55,15 +55,15 @@ internal static class VoidDamage
         MethodInfo resistance = VoidTreeBridge.Require(hit, "ApplyResistance", typeof(void), typeof(HitData.DamageModifiers), typeof(HitData.DamageModifier).MakeByRefType());
         MethodInfo apply = VoidTreeBridge.Require(person, "ApplyDamage", typeof(void), hit, typeof(bool), typeof(bool), typeof(HitData.DamageModifier));
 
-        // Priority 800 puts these prefixes among the first to run, ahead of default-priority
+        // Priority.First puts these prefixes among the first to run, ahead of default-priority
         // patches on the same methods.
-        harmony.Patch(damage, Hook(nameof(Prepare), 0), finalizer: Hook(nameof(ForgetOutgoing), 0));
-        harmony.Patch(write, postfix: Hook(nameof(Write), 0));
-        harmony.Patch(read, postfix: Hook(nameof(Read), 0));
-        harmony.Patch(rpc, Hook(nameof(Receive), 800), finalizer: Hook(nameof(ForgetIncoming), 0));
-        harmony.Patch(clone, postfix: Hook(nameof(CloneImpact), 0));
-        harmony.Patch(resistance, Hook(nameof(BeforeNativeResistance), 800), finalizer: Hook(nameof(AfterNativeResistance), 0));
-        harmony.Patch(apply, Hook(nameof(BeforeDamage), 800), Hook(nameof(AfterDamage), 0));
+        harmony.Patch(damage, Hook(nameof(Prepare), Priority.Last), finalizer: Hook(nameof(ForgetOutgoing), Priority.Last));
+        harmony.Patch(write, postfix: Hook(nameof(Write), Priority.Last));
+        harmony.Patch(read, postfix: Hook(nameof(Read), Priority.Last));
+        harmony.Patch(rpc, Hook(nameof(Receive), Priority.First), finalizer: Hook(nameof(ForgetIncoming), Priority.Last));
+        harmony.Patch(clone, postfix: Hook(nameof(CloneImpact), Priority.Last));
+        harmony.Patch(resistance, Hook(nameof(BeforeNativeResistance), Priority.First), finalizer: Hook(nameof(AfterNativeResistance), Priority.Last));
+        harmony.Patch(apply, Hook(nameof(BeforeDamage), Priority.First), Hook(nameof(AfterDamage), Priority.Last));
     }
 
     private static HarmonyMethod Hook(string name, int priority)
@@ -147,7 +147,7 @@ internal static class VoidDamage
         float penetration = package.ReadSingle();
         // Legacy payloads default to no flat damage and flags 3, which Bonuses.Legacy reads back
         // as limit 3 without the crown.
-        return size == LegacySize ? new(extra, increased, penetration, 0f, 3) : new(extra, increased, penetration, package.ReadSingle(), package.ReadInt());
+        return size == LegacySize ? new(extra, increased, penetration, 0f, VoidCombatRules.BaseLimit) : new(extra, increased, penetration, package.ReadSingle(), package.ReadInt());
     }
 
     private static void Receive(Character __instance, long __0, HitData __1, out Impact __state)
@@ -207,7 +207,7 @@ internal static class VoidDamage
         if (__state.HasValue) __instance.m_damage.m_nonPlayer = __state.Value;
     }
 
-    // Credit Void Rot once from the health actually lost in ApplyDamage, capped by the
+    // Credit Time Rot once from the health actually lost in ApplyDamage, capped by the
     // non-player damage of the hit.
     private static void BeforeDamage(Character __instance, HitData __0, out float __state)
     {
@@ -245,7 +245,7 @@ internal static class VoidDamage
         /// <summary>
         /// A payload is legacy only when it matches the defaults the legacy tail implies.
         /// </summary>
-        internal bool Legacy => !Profile.Crown && Profile.Flat == 0f && Profile.Limit == 3;
+        internal bool Legacy => !Profile.Crown && Profile.Flat == 0f && Profile.Limit == VoidCombatRules.BaseLimit;
     }
 
     private sealed class Impact

@@ -67,30 +67,30 @@ internal static class VoidEffects
         // inside Setup turn violet. Shot marks the projectile afterwards, and End restores the
         // flag even if Setup throws.
         harmony.Patch(VoidTreeBridge.Require(projectile, "Setup", typeof(void), typeof(Character), typeof(Vector3), typeof(float), typeof(HitData), typeof(ItemDrop.ItemData), typeof(ItemDrop.ItemData)),
-            prefix: Hook(nameof(BeginShot), 400), postfix: Hook(nameof(Shot), 400), finalizer: Hook(nameof(End), 400));
-        // Priority 800 runs BeginImpact ahead of prefixes at normal priority (400), so they
+            prefix: Hook(nameof(BeginShot)), postfix: Hook(nameof(Shot)), finalizer: Hook(nameof(End)));
+        // Priority.First runs BeginImpact ahead of prefixes at Priority.Normal, so they
         // already see the flag. ObserveShot tints the copies seen by observing clients.
         harmony.Patch(VoidTreeBridge.Require(projectile, "FixedUpdate", typeof(void)),
-            prefix: Hook(nameof(BeginImpact), 800), postfix: Hook(nameof(ObserveShot), 400), finalizer: Hook(nameof(End), 400));
+            prefix: Hook(nameof(BeginImpact), Priority.First), postfix: Hook(nameof(ObserveShot)), finalizer: Hook(nameof(End)));
         harmony.Patch(VoidTreeBridge.Require(projectile, "UpdateVisual", typeof(void)),
-            prefix: Hook(nameof(BeforeVisualChange), 400), postfix: Hook(nameof(AfterVisualChange), 400));
+            prefix: Hook(nameof(BeforeVisualChange)), postfix: Hook(nameof(AfterVisualChange)));
         harmony.Patch(VoidTreeBridge.Require(projectile, "OnHit", typeof(void), typeof(Collider), typeof(Vector3), typeof(bool), typeof(Vector3)),
-            prefix: Hook(nameof(BeginImpact), 800), finalizer: Hook(nameof(End), 400));
+            prefix: Hook(nameof(BeginImpact), Priority.First), finalizer: Hook(nameof(End)));
         // The transpiler sends SpawnOnHit's Instantiate calls through SpawnConvertedEffect, so
         // objects spawned while the flag is set get marked.
         harmony.Patch(VoidTreeBridge.Require(projectile, "SpawnOnHit", typeof(void), typeof(GameObject), typeof(Collider), typeof(Vector3)),
-            prefix: Hook(nameof(BeginImpact), 400), transpiler: Hook(nameof(DirectImpactSpawns)), finalizer: Hook(nameof(End), 400));
+            prefix: Hook(nameof(BeginImpact)), transpiler: Hook(nameof(DirectImpactSpawns)), finalizer: Hook(nameof(End)));
         harmony.Patch(VoidTreeBridge.Require(typeof(Aoe), "Setup", typeof(void), typeof(Character), typeof(Vector3), typeof(float), typeof(HitData), typeof(ItemDrop.ItemData), typeof(ItemDrop.ItemData)),
-            postfix: Hook(nameof(Area), 400));
+            postfix: Hook(nameof(Area)));
         harmony.Patch(VoidTreeBridge.Require(typeof(Aoe), "OnHit", typeof(bool), typeof(Collider), typeof(Vector3)),
-            prefix: Hook(nameof(BeginAreaImpact), 400), finalizer: Hook(nameof(End), 400));
+            prefix: Hook(nameof(BeginAreaImpact)), finalizer: Hook(nameof(End)));
         harmony.Patch(VoidTreeBridge.Require(typeof(Aoe), "CustomFixedUpdate", typeof(void), typeof(float)),
-            prefix: Hook(nameof(BeginAreaImpact), 400), transpiler: Hook(nameof(DirectImpactSpawns)), finalizer: Hook(nameof(End), 400));
+            prefix: Hook(nameof(BeginAreaImpact)), transpiler: Hook(nameof(DirectImpactSpawns)), finalizer: Hook(nameof(End)));
         // Both attack entry points get the same pair of hooks, so projectiles and effects fired
         // inside them see the flag.
         foreach (var handler in new[] { "OnAttackTrigger", "FireProjectileBurst" })
             harmony.Patch(VoidTreeBridge.Require(typeof(Attack), handler, typeof(void)),
-                prefix: Hook(nameof(BeginAttack), 400), finalizer: Hook(nameof(End), 400));
+                prefix: Hook(nameof(BeginAttack)), finalizer: Hook(nameof(End)));
 
         // Every instance Create returns while the flag is set is marked.
         harmony.Patch(VoidTreeBridge.Require(typeof(EffectList), "Create", typeof(GameObject[]), typeof(Vector3), typeof(Quaternion), typeof(Transform), typeof(float), typeof(int), typeof(ZDOID)),

@@ -35,7 +35,7 @@ static class VoidPresentation
     static readonly DmgType ViewVoid = (DmgType)(-1);
     static readonly DmgType[] SkillTypes = DamageModel.All.Concat([ViewVoid]).ToArray();
     static readonly DmgType[] OnlyVoid = [ViewVoid];
-    static readonly string[] OnlyVoidToken = ["$mellarel_void_damage"];
+    static readonly string[] OnlyVoidToken = [Token];
     /// <summary>
     /// The profile in force for the readout currently running on this thread. Outside a Scope it
     /// holds whatever End last restored, or the default profile, which is neither Active nor Crown.
@@ -401,14 +401,14 @@ readonly struct VoidProfile
         {
             // Any stat outside these ranges makes For return the default profile, so the readouts
             // fall back to native output.
-            return Active && Extra >= 0f && Extra <= 5f && Increased >= 0f && Increased <= 25f && Penetration >= 0f && Penetration <= 10f && Flat >= 0f && Flat <= 1000f && Limit >= 3 && Limit <= 6;
+            return Active && Extra >= 0f && Extra <= 5f && Increased >= 0f && Increased <= 25f && Penetration >= 0f && Penetration <= 10f && Flat >= 0f && Flat <= 1000f && Limit >= VoidCombatRules.BaseLimit && Limit <= VoidCombatRules.HardLimit;
         }
     }
     /// <summary>
     /// Keeps only the crown flag, with zeroed bonuses and the minimum limit of 3. Readouts use it
     /// to show damage before passives.
     /// </summary>
-    internal VoidProfile Base { get { return new VoidProfile(Crown, 0f, 0f, 0f, 0f, 3); } }
+    internal VoidProfile Base { get { return new VoidProfile(Crown, 0f, 0f, 0f, 0f, VoidCombatRules.BaseLimit); } }
     internal static bool WearingCrown(Player player)
     {
         return VoidDamage.Enabled && player != null && player == Player.m_localPlayer && PovUniqueGear.EquippedRoll(player, UniqueCatalog.VoidCrown) > 0f;
@@ -425,7 +425,7 @@ readonly struct VoidProfile
         float addedLimit = Valheiman.Api.Stats.Get(VoidPassives.Attribute(VoidStat.Limit)) + crown;
         // The crown roll counts toward the extra limit, which is clamped to 0..3 and truncated.
         // For example, a stat of 1.6 plus a crown roll of 1 gives 2.6, then 2, so the limit is 5.
-        int limit = 3 + (int)Math.Min(3f, addedLimit > 0f ? addedLimit : 0f);
+        int limit = VoidCombatRules.BaseLimit + (int)Math.Min(3f, addedLimit > 0f ? addedLimit : 0f);
         var profile = new VoidProfile(
             crown > 0f,
             extra,
