@@ -435,19 +435,19 @@ namespace BeyondUniques {
     internal static void Tick() {
       int restored = 0;
       for (int i = 0; i < Returns.Count;) {
-        var minion = Returns[i];
+        var pending = Returns[i];
         // Entries for a changed or dead owner, a missing network, or a lease no longer held are
         // dropped and their reservation released.
-        if (!minion.Owner || minion.Owner != Player.m_localPlayer || minion.Owner.IsDead() || !ZNet.instance
-            || !ZNetScene.instance || minion.Reservation != null && !RevivalReservations.StillHeld(minion.Reservation)) {
-          Returns.RemoveAt(i); RevivalReservations.Finish(minion.Reservation); continue;
+        if (!pending.Owner || pending.Owner != Player.m_localPlayer || pending.Owner.IsDead() || !ZNet.instance
+            || !ZNetScene.instance || pending.Reservation != null && !RevivalReservations.StillHeld(pending.Reservation)) {
+          Returns.RemoveAt(i); RevivalReservations.Finish(pending.Reservation); continue;
         }
         // Entries still waiting, or over this frame's cap, stay queued for a later Tick.
-        if (Time.time < minion.At || restored >= ReturnsPerFrame) { i++; continue; }
+        if (Time.time < pending.At || restored >= ReturnsPerFrame) { i++; continue; }
         Returns.RemoveAt(i); restored++;
         // The reservation is released even when Restore throws; the exception still leaves Tick.
-        try { Restore(minion); }
-        finally { RevivalReservations.Finish(minion.Reservation); }
+        try { Restore(pending); }
+        finally { RevivalReservations.Finish(pending.Reservation); }
       }
     }
     /// <summary>

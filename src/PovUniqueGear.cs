@@ -77,7 +77,7 @@ namespace BeyondUniques
             var make = Require(gearType, "Make", typeof(GameObject), typeof(GameObject), defType);
             var tierProperty = AccessTools.PropertyGetter(defType, "TierId");
             var idField = AccessTools.Field(defType, "Id");
-            var defs = AccessTools.Field(gearType, "defs")?.GetValue(null) as System.Collections.IDictionary
+            var defs = AccessTools.Field(gearType, "defs")?.GetValue(null) as IDictionary
                 ?? throw new MissingMemberException("PoV Unique gear registry is unavailable.");
             var rarityType = TypeInPov("PassiveTree.ItemRarity");
             var fixRarity = Require(TypeInPov("PassiveTree.Rarity"), "Fix", typeof(void), typeof(string), rarityType);

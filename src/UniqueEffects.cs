@@ -47,12 +47,12 @@ internal static class UniqueEffects
         ManualLogSource logger)
     {
         var staffs = PovUniqueGear.TypeInPov("PassiveTree.StarterStaves");
-        var summon = PovUniqueGear.TypeInPov("PassiveTree.StarterStaves+Call");
+        var call = PovUniqueGear.TypeInPov("PassiveTree.StarterStaves+Call");
         var statSet = PovUniqueGear.TypeInPov("PassiveTree.StatSet");
         var claim = PovUniqueGear.Require(staffs, "ClaimVanilla",
             typeof(void), typeof(Character));
-        var callMinion = PovUniqueGear.Require(staffs, "Summon",
-            typeof(bool), typeof(Player), summon, typeof(int), typeof(Vector3),
+        var summon = PovUniqueGear.Require(staffs, "Summon",
+            typeof(bool), typeof(Player), call, typeof(int), typeof(Vector3),
             typeof(Character).MakeByRefType(), typeof(bool), typeof(int),
             typeof(ItemDrop.ItemData), typeof(float));
         var barrier = PovUniqueGear.TypeInPov("PassiveTree.EnergyShield");
@@ -86,7 +86,7 @@ internal static class UniqueEffects
         // produced.
         patches.Patch(barrierAmount, postfix: Patch("AddMissingHealthShield"));
         patches.Patch(minionDamage, postfix: Patch("ApplyMinionPenalty"));
-        patches.Patch(callMinion, postfix: Patch("FinishSummon"));
+        patches.Patch(summon, postfix: Patch("FinishSummon"));
         patches.Patch(setup, postfix: Patch("StartOrbit"));
         patches.Patch(drive, prefix: Patch("DriveOrbit"));
         PatchCastScope(patches, cast);
@@ -94,7 +94,7 @@ internal static class UniqueEffects
 
         // Each optional install catches its own failure and unpatches only its own Harmony
         // instance, so the core patches above stay active.
-        try { TwinReservations.Install(twinPatches, staffs, summon, statSet, callMinion, claim); }
+        try { TwinReservations.Install(twinPatches, staffs, call, statSet, summon, claim); }
         catch (Exception ex)
         {
             twinPatches.UnpatchSelf();
@@ -345,8 +345,8 @@ internal static class UniqueEffects
     private static void FinishSummon(Player __0, Character __4, bool __result)
     {
         if (TwinReservations.DirectTwin && __result
-            && __0 is Player player && player == Player.m_localPlayer
-            && __4 is Character minion) MarkTwin(minion);
+            && __0 is not null && __0 == Player.m_localPlayer
+            && __4 is not null) MarkTwin(__4);
     }
 
     /// <summary>

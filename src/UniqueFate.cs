@@ -26,10 +26,10 @@ internal static class UniqueFate
     internal static void Install(Harmony harmony)
     {
         var byRef = typeof(string).MakeByRefType();
-        var coreRoll = PovUniqueGear.Require(typeof(PassiveTree.Loot.RuneActions),
+        var coreRoll = PovUniqueGear.Require(typeof(RuneActions),
             "ApplyCore", typeof(bool), typeof(string), typeof(ItemDrop.ItemData),
             typeof(Random), typeof(float), byRef, byRef, typeof(Inventory));
-        var eligible = PovUniqueGear.Require(typeof(PassiveTree.Loot.RuneActions), "UniqueRolls",
+        var eligible = PovUniqueGear.Require(typeof(RuneActions), "UniqueRolls",
             typeof(bool), typeof(ItemDrop.ItemData));
         harmony.Patch(coreRoll, transpiler: new HarmonyMethod(typeof(UniqueFate),
             nameof(UseAuthoredRanges)));

@@ -86,9 +86,9 @@ static class VoidPresentation
         emptyRowValue = Field(cardDamageRow, "Value", typeof(string));
         harmony.Patch(Require(damage, "GetTooltipString", typeof(string), typeof(Skills.SkillType)), null, Hook("NativeSkillText"));
         harmony.Patch(Require(damage, "GetTooltipString", typeof(string)), null, Hook("NativeText"));
-        var zero = Require(card, "Damage", typeof(void), model, typeof(ItemDrop.ItemData), typeof(int), typeof(float));
-        Scope(harmony, zero, "CardRows", "BeginLocal");
-        harmony.Patch(zero, null, Hook("ShowZeroOnCrown"));
+        var cardDamage = Require(card, "Damage", typeof(void), model, typeof(ItemDrop.ItemData), typeof(int), typeof(float));
+        Scope(harmony, cardDamage, "CardRows", "BeginLocal");
+        harmony.Patch(cardDamage, null, Hook("ShowZeroOnCrown"));
         harmony.Patch(Require(card, "LabelOf", typeof(string), typeof(string)), null, Hook("CardLabel"));
         harmony.Patch(Require(card, "TintOf", typeof(Color), typeof(string)), null, Hook("CardTint"));
         harmony.Patch(Require(card, "WikiOf", typeof(string), typeof(string)), null, Hook("CardTerm"));
@@ -264,9 +264,7 @@ static class VoidPresentation
     }
     static float TechniqueTotal(ItemDrop.ItemData item, StatSet stats, Attack attack)
     {
-        HitData.DamageTypes damage;
-        float factor;
-        return AttackTotal(item, stats, attack, out damage, out factor);
+        return AttackTotal(item, stats, attack, out _, out _);
     }
     /// <summary>
     /// GemTotal and GemBaseTotal replace the three GetTotalDamage calls in the gem readout in
@@ -285,12 +283,12 @@ static class VoidPresentation
     static IEnumerable<CodeInstruction> AttackReadout(IEnumerable<CodeInstruction> instructions)
     {
         var code = instructions.ToList();
-        var zero = Require(typeof(ItemDrop.ItemData), "GetDamage", typeof(HitData.DamageTypes));
-        var blocks = code.FindAll(instruction => instruction.Calls(zero));
+        var getDamage = Require(typeof(ItemDrop.ItemData), "GetDamage", typeof(HitData.DamageTypes));
+        var matches = code.FindAll(instruction => instruction.Calls(getDamage));
         // The transpiler accepts one or two GetDamage calls and wraps only the first. Any other
         // count throws, so an unexpected method body is never half-rewritten.
-        if (blocks.Count < 1 || blocks.Count > 2) throw new InvalidOperationException("Unsupported baseline attack preview.");
-        code.Insert(code.IndexOf(blocks[0]) + 1, CodeInstruction.Call(typeof(VoidPresentation), nameof(AttackBase)));
+        if (matches.Count < 1 || matches.Count > 2) throw new InvalidOperationException("Unsupported baseline attack preview.");
+        code.Insert(code.IndexOf(matches[0]) + 1, CodeInstruction.Call(typeof(VoidPresentation), nameof(AttackBase)));
         SwapCalls(code, Require(typeof(Preview), "Total", typeof(float), typeof(ItemDrop.ItemData), typeof(StatSet), typeof(Attack), typeof(HitData.DamageTypes).MakeByRefType(), typeof(float).MakeByRefType()), "AttackTotal");
         SwapField(code, Field(typeof(DamageModel), "All", typeof(DmgType[])), "AttackTypes", 1);
         SwapCalls(code, Require(typeof(DamageModel), "Get", typeof(float), typeof(HitData.DamageTypes).MakeByRefType(), typeof(DmgType)), "AttackTypeValue", "AttackTypeValue");
@@ -358,15 +356,15 @@ static class VoidPresentation
     /// </summary>
     static void SwapField(List<CodeInstruction> code, FieldInfo field, string replacement, int expected)
     {
-        var blocks = code.FindAll(instruction => instruction.opcode == OpCodes.Ldsfld && Equals(instruction.operand, field));
-        if (blocks.Count != expected) throw new InvalidOperationException("Unsupported damage preview field: " + field.Name);
-        foreach (var block in blocks) Replace(block, replacement);
+        var matches = code.FindAll(instruction => instruction.opcode == OpCodes.Ldsfld && Equals(instruction.operand, field));
+        if (matches.Count != expected) throw new InvalidOperationException("Unsupported damage preview field: " + field.Name);
+        foreach (var match in matches) Replace(match, replacement);
     }
     static void SwapCalls(List<CodeInstruction> code, MethodInfo method, params string[] replacements)
     {
-        var blocks = code.FindAll(instruction => instruction.Calls(method));
-        if (blocks.Count != replacements.Length) throw new InvalidOperationException("Unsupported damage preview calls: " + method.DeclaringType?.Name + "." + method.Name);
-        for (int i = 0; i < blocks.Count; i++) Replace(blocks[i], replacements[i]);
+        var matches = code.FindAll(instruction => instruction.Calls(method));
+        if (matches.Count != replacements.Length) throw new InvalidOperationException("Unsupported damage preview calls: " + method.DeclaringType?.Name + "." + method.Name);
+        for (int i = 0; i < matches.Count; i++) Replace(matches[i], replacements[i]);
     }
     /// <summary>
     /// The matched instruction is mutated in place instead of being replaced, so labels and

@@ -221,7 +221,7 @@ namespace BeyondUniques
                     Vector2 tangent = new Vector2(-radial.y, radial.x);
                     object Place(VoidPassives.Node node)
                     {
-                        return Prepare(node, anchor, center + radial * (float)node.Outward + tangent * (float)node.Sideways, power, appendBaseRows, pending);
+                        return Prepare(node, anchor, center + radial * node.Outward + tangent * node.Sideways, power, appendBaseRows, pending);
                     }
 
                     // The entry node fills slot 0 of the loop, so Ring[0] itself is never placed
