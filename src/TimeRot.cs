@@ -42,9 +42,9 @@ internal static class TimeRot
         threshold = (Func<float>)VoidTreeBridge.Require(ailments, "get_Full", typeof(float)).CreateDelegate(typeof(Func<float>));
         ZDOExtraData.AddSessionHash(StackKey);
         ZDOExtraData.AddSessionHash(AnimationKey);
-        Type combat = typeof(Character), sync = typeof(ZSyncAnimation);
+        Type character = typeof(Character), sync = typeof(ZSyncAnimation);
         MethodInfo move = VoidTreeBridge.Require(typeof(SEMan), "ApplyStatusEffectSpeedMods", typeof(void), typeof(float).MakeByRefType(), typeof(Vector3));
-        MethodInfo flight = VoidTreeBridge.Require(combat, "UpdateFlying", typeof(void), typeof(float));
+        MethodInfo flight = VoidTreeBridge.Require(character, "UpdateFlying", typeof(void), typeof(float));
         MethodInfo animate = VoidTreeBridge.Require(sync, "SyncParameters", typeof(void), typeof(float), typeof(bool));
         MethodInfo nativeSet = VoidTreeBridge.Require(sync, "SetSpeed", typeof(void), typeof(float));
         harmony.Patch(move, null, Hook("SlowMove"));

@@ -44,16 +44,16 @@ internal static class VoidDamage
     internal static void Install(Harmony harmony)
     {
         Type hit = typeof(HitData);
-        Type person = typeof(Character);
+        Type character = typeof(Character);
         Type writer = typeof(ZPackage).MakeByRefType();
 
-        MethodInfo damage = VoidTreeBridge.Require(person, "Damage", typeof(void), hit);
-        MethodInfo rpc = VoidTreeBridge.Require(person, "RPC_Damage", typeof(void), typeof(long), hit);
+        MethodInfo damage = VoidTreeBridge.Require(character, "Damage", typeof(void), hit);
+        MethodInfo rpc = VoidTreeBridge.Require(character, "RPC_Damage", typeof(void), typeof(long), hit);
         MethodInfo write = VoidTreeBridge.Require(hit, "Serialize", typeof(void), writer);
         MethodInfo read = VoidTreeBridge.Require(hit, "Deserialize", typeof(void), writer);
         MethodInfo clone = VoidTreeBridge.Require(hit, "Clone", hit);
         MethodInfo resistance = VoidTreeBridge.Require(hit, "ApplyResistance", typeof(void), typeof(HitData.DamageModifiers), typeof(HitData.DamageModifier).MakeByRefType());
-        MethodInfo apply = VoidTreeBridge.Require(person, "ApplyDamage", typeof(void), hit, typeof(bool), typeof(bool), typeof(HitData.DamageModifier));
+        MethodInfo apply = VoidTreeBridge.Require(character, "ApplyDamage", typeof(void), hit, typeof(bool), typeof(bool), typeof(HitData.DamageModifier));
 
         // Priority.First puts these prefixes among the first to run, ahead of default-priority
         // patches on the same methods.
