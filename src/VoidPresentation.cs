@@ -423,7 +423,7 @@ readonly struct VoidProfile
         float addedLimit = Valheiman.Api.Stats.Get(VoidPassives.Attribute(VoidStat.Limit)) + crown;
         // The crown roll counts toward the extra limit, which is clamped to 0..3 and truncated.
         // For example, a stat of 1.6 plus a crown roll of 1 gives 2.6, then 2, so the limit is 5.
-        int limit = VoidCombatRules.BaseLimit + (int)Math.Min(3f, addedLimit > 0f ? addedLimit : 0f);
+        int limit = VoidCombatRules.BaseLimit + (int)Math.Min(VoidCombatRules.HardLimit - VoidCombatRules.BaseLimit, addedLimit > 0f ? addedLimit : 0f);
         var profile = new VoidProfile(
             crown > 0f,
             extra,
